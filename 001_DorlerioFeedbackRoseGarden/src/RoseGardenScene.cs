@@ -432,7 +432,7 @@ namespace Dorlerio.Feedback.RoseGarden
         {
             if (hit.CountIn)
                 return;
-            if (hit.Grade == Grade.Great)
+            if (hit.Grade == Grade.SOB)
             {
                 streak++;
                 if (streak > btb)
@@ -441,9 +441,9 @@ namespace Dorlerio.Feedback.RoseGarden
             else
                 streak = 0;
 
-            int delta = hit.Grade == Grade.Great ? SobPetals : hit.Grade == Grade.Good ? ObPetals : 0;
-            label.Text = hit.Grade == Grade.Great ? "+4 petals" : hit.Grade == Grade.Good ? "+1 petal" : "";
-            label.Foreground = Kit.Frozen(hit.Grade == Grade.Poor
+            int delta = hit.Grade == Grade.SOB ? SobPetals : hit.Grade == Grade.OB ? ObPetals : 0;
+            label.Text = hit.Grade == Grade.SOB ? "+4 petals" : hit.Grade == Grade.OB ? "+1 petal" : "";
+            label.Foreground = Kit.Frozen(hit.Grade == Grade.BB
                 ? Color.FromRgb(106, 114, 124) : Color.FromRgb(138, 30, 60));
             // The label restarts for every hit that is not a count-in, including Poor, which shows
             // empty text.

@@ -252,10 +252,10 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
     public void Hit(FeedbackHit hit)
     {
         // Count-in hits are animated but never add to the home-run total or the run.
-        if (hit.Grade == Grade.Perfect && !hit.CountIn) homeRuns++;
+        if (hit.Grade == Grade.SOB && !hit.CountIn) homeRuns++;
         if (!hit.CountIn)
         {
-            if (hit.Grade == Grade.Perfect) { run++; if (run > bestRun) bestRun = run; }
+            if (hit.Grade == Grade.SOB) { run++; if (run > bestRun) bestRun = run; }
             else run = 0; // any other outcome is an out and ends the inning
         }
         // Only the latest hit is kept; if two arrive before the next frame, the earlier one is
@@ -293,14 +293,14 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
         // sends the ball straight up the middle.
         var direction = -System.Math.Sign(hit.ErrorMs);
         double distance = System.Math.Abs(hit.ErrorMs);
-        if (hit.Grade == Grade.Perfect)
+        if (hit.Grade == Grade.SOB)
         {
             // Home runs land at y = 100, beyond the fence. The sideways offset grows with the
             // error: at an error equal to sobMs it reaches 170 px from the plate.
             ball.To = new Point(PlateX + direction * FenceY * System.Math.Min(1, distance / System.Math.Max(1, sobMs)), 100);
             ball.Apex = 190;
         }
-        else if (hit.Grade == Grade.Great)
+        else if (hit.Grade == Grade.OB)
         {
             // Fraction of the way from the sobMs window to difficultyMs; it picks a landing spot
             // between 190 and 490 px out and between y 260 and 350.
@@ -314,7 +314,7 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
         ball.Duration = System.Math.Max(450, System.Math.Min(1300, period * 0.84));
         ball.Start = now;
         ball.Landed = false;
-        ball.HomeRun = hit.Grade == Grade.Perfect && !hit.CountIn;
+        ball.HomeRun = hit.Grade == Grade.SOB && !hit.CountIn;
     }
 
     // Comet tail: the last TailLength of the flight, drawn so it is widest at the head and tapers to a

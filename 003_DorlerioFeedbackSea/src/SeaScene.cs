@@ -323,7 +323,7 @@ namespace Dorlerio.Feedback.Sea {
 			lastHit = hit;
 			hitPending = true;
 			if (hit.CountIn) return;
-			if (hit.Grade == Grade.Sob) {
+			if (hit.Grade == Grade.SOB) {
 				sobCount++;
 				streak++;
 				if (streak > btb) btb = streak;
@@ -351,8 +351,8 @@ namespace Dorlerio.Feedback.Sea {
 				SetLane(lastHit.SobMs);
 				targetX = PositionFor(lastHit.ErrorMs);
 				pillText.Text = Kit.Ms(lastHit.ErrorMs) + " ms";
-				pillText.Foreground = Kit.Frozen(lastHit.Grade == Grade.Sob ? Colors.White
-					: lastHit.Grade == Grade.Early ? Color.FromRgb(255, 224, 122) : Color.FromRgb(255, 160, 154));
+				pillText.Foreground = Kit.Frozen(lastHit.Grade == Grade.SOB ? Colors.White
+					: lastHit.Grade == Grade.OB ? Color.FromRgb(255, 224, 122) : Color.FromRgb(255, 160, 154));
 				pillAt = now;
 				counter.Set(sobCount);
 			}

@@ -101,7 +101,7 @@ namespace Dorlerio.Feedback.Tree {
 		/// Count-in hits are ignored. A Sob hit extends the streak and queues two blossoms, a Great
 		/// hit queues one but breaks the streak, and any other grade just breaks it.
 		/// </summary>
-		public void Hit(FeedbackHit hit) { if (hit.CountIn) return; if (hit.Grade == Grade.Sob) { sobCount++; streak++; if (streak>btb) btb=streak; bloomPending+=2; } else { streak=0; if (hit.Grade==Grade.Great) bloomPending++; } }
+		public void Hit(FeedbackHit hit) { if (hit.CountIn) return; if (hit.Grade == Grade.SOB) { sobCount++; streak++; if (streak>btb) btb=streak; bloomPending+=2; } else { streak=0; if (hit.Grade==Grade.OB) bloomPending++; } }
 		public void Boost(int count) { boostPending=true; if (rewards) banner.Show(count); }
 		public void Streak(int current, int boostEvery) { counter.Streak(current,boostEvery); }
 		/// <summary>

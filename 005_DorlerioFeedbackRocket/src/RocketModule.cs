@@ -68,7 +68,7 @@ namespace Dorlerio.Feedback.Rocket
             hitPending = true;
             if (hit.CountIn) return;                 // count-in beats steer the rocket but don't score
 
-            if (hit.Grade == Grade.Sober)
+            if (hit.Grade == Grade.SOB)
             {
                 sobCount++; streak++;
                 if (streak > btb) btb = streak;
@@ -79,7 +79,7 @@ namespace Dorlerio.Feedback.Rocket
             else
             {
                 streak = 0;
-                targetSpeed = Math.Max(0.6, targetSpeed - (hit.Grade == Grade.Miss ? 0.45 : 0.15));
+                targetSpeed = Math.Max(0.6, targetSpeed - (hit.Grade == Grade.BB ? 0.45 : 0.15));
             }
         }
 
@@ -109,8 +109,8 @@ namespace Dorlerio.Feedback.Rocket
                 SetLane(lastHit.SobMs);
                 targetX = PositionFor(lastHit.ErrorMs);
                 pillText.Text = Kit.Ms(lastHit.ErrorMs) + " ms";
-                pillText.Foreground = Kit.Frozen(lastHit.Grade == Grade.Sober ? Colors.White
-                    : lastHit.Grade == Grade.Early ? Color.FromRgb(255, 224, 122) : Color.FromRgb(255, 160, 154));
+                pillText.Foreground = Kit.Frozen(lastHit.Grade == Grade.SOB ? Colors.White
+                    : lastHit.Grade == Grade.OB ? Color.FromRgb(255, 224, 122) : Color.FromRgb(255, 160, 154));
                 pillAt = now;
                 counter.Set(sobCount);
             }

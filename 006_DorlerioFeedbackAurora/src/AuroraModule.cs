@@ -333,7 +333,7 @@ namespace Dorlerio.Feedback.Aurora
         {
             // Count-in tones are ignored, so they neither light stars nor break the streak.
             if (hit.CountIn) return;
-            if (hit.Grade == Grade.Sob)
+            if (hit.Grade == Grade.SOB)
             {
                 // Only Sob grades count and extend the streak. Any other grade resets the streak
                 // but keeps the total.

@@ -388,8 +388,8 @@ namespace Dorlerio.Feedback.Archery
         private static int Score(FeedbackHit hit)
         {
             double off = Math.Abs(hit.ErrorMs);
-            if (hit.Grade == Grade.Perfect) return 10;
-            if (hit.Grade == Grade.Good) return off < 50 ? 9 : 8;
+            if (hit.Grade == Grade.SOB) return 10;
+            if (hit.Grade == Grade.OB) return off < 50 ? 9 : 8;
             return off < 150 ? 7 : off < 200 ? 6 : off < 300 ? 5 : 0;
         }
 
@@ -415,9 +415,9 @@ namespace Dorlerio.Feedback.Archery
             // An exact hit sits on the centre mark, and no side is chosen for it.
             if (off == 0) return 0;
             double r;
-            if (hit.Grade == Grade.Perfect)
+            if (hit.Grade == Grade.SOB)
                 r = off <= 5 ? 0.045 * off / 5 : 0.055 + 0.140 * Fraction(off, 5, hit.SobMs);
-            else if (hit.Grade == Grade.Good)
+            else if (hit.Grade == Grade.OB)
                 r = off < 50 ? 0.205 + 0.190 * Fraction(off, hit.SobMs, 50) : 0.405 + 0.190 * Fraction(off, 50, 100);
             else
                 r = off < 150 ? 0.605 + 0.190 * Fraction(off, 100, 150)
@@ -486,7 +486,7 @@ namespace Dorlerio.Feedback.Archery
             queue.Add(hit);
             // Count-in hits are drawn but never touch the perfect run.
             if (hit.CountIn) return;
-            if (hit.Grade == Grade.Perfect)
+            if (hit.Grade == Grade.SOB)
             {
                 run++;
                 if (run > bestRun) bestRun = run;

@@ -11,7 +11,7 @@ public static class McuProtocol {
     public const ushort BrainBeatVendor = 0x1221;
     public const ushort IMHomeVendor = 0x0DFE;
     const byte Colon = 0x3A, EndMark = 0x45;
-    public static byte Header(McuKind kind) { return kind == McuKind.IMediTouch ? (byte)0x43 : (byte)0x4B; }
+    public static byte Header(McuKind kind) { return kind == McuKind.BrainBeat ? (byte)0x43 : (byte)0x4B; }
     /// <summary>
     /// With the 10-byte cap the closing marks land at most at indexes 15 and 16, the last two bytes
     /// of the 17-byte report; a larger payload would overrun it.

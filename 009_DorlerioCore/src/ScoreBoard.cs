@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Dorlerio.Feedback;
 
 namespace Dorlerio.Core
 {
@@ -78,7 +79,7 @@ namespace Dorlerio.Core
             if (hit == null) { p.Streak = 0; return p; }
             p.Hits++; p.AbsSum += Math.Abs(hit.ErrorMs);
             var grade = TimingRules.Classify(hit, settings);
-            if (grade == Grade.Sob)
+            if (grade == Grade.SOB)
             {
                 // With BoostEvery 4, a boost is earned at streak 4, 8, 12 and so on.
                 p.Sob++; p.Streak++; if (p.Streak > p.Btb) p.Btb = p.Streak; if (p.Streak % settings.BoostEvery == 0) p.Boost++;
