@@ -14,6 +14,11 @@ namespace Dorlerio.App
 {
     internal static class App
     {
+        // The assembly's informational version without a "+commit" suffix, e.g. 1.10.0.
+        public static readonly string InfoVersion = typeof(App).Assembly
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            .Cast<System.Reflection.AssemblyInformationalVersionAttribute>().First().InformationalVersion.Split('+')[0];
+
         public static void Log(string message)
         {
             // Only IO and access errors are swallowed, so logging cannot itself crash the app when

@@ -45,7 +45,7 @@ namespace Dorlerio.App
 
         public static string ShortName(McuKind kind)
         {
-            return kind == McuKind.BodyBalance ? "BB" : "IH";
+            return kind == McuKind.BrainBeat ? "BB" : "IH";
         }
 
         public void Start()

@@ -35,6 +35,9 @@ namespace Dorlerio.App
         public double? SobRate, MeanMs;
         public bool Skipped;
 
+        // the raw template attributes of a task read from an IMPro plan, null otherwise
+        public Dictionary<string, string> Impro;
+
         // feedback mode a task kind always runs with; null where the
         // settings decide
         public static string FixedFeedback(string kind)
@@ -76,7 +79,8 @@ namespace Dorlerio.App
             return new PlanTask
             {
                 Kind = Kind, MovementId = MovementId, Settings = Settings.Copy(),
-                Stage = Stage, Step = Step, AssessmentId = AssessmentId
+                Stage = Stage, Step = Step, AssessmentId = AssessmentId,
+                Impro = Impro == null ? null : new Dictionary<string, string>(Impro)
             };
         }
     }

@@ -391,8 +391,8 @@ namespace Dorlerio.App
             };
             Func<Assessment, string, TextBlock> head = (a, name) =>
                 Ui.Muted(name + (a == null ? " · none" : " · " + a.Started.ToString("MM-dd", Ci)), 13);
-            add(Ui.Muted("Exercise / group", 13), head(pre, "Pre"), head(mid, mid != null ? mid.Stage : "Mid"),
-                head(post, "Post"), Ui.Muted("Pre → Post", 13));
+            add(new UIElement[] { Ui.Muted("Exercise / group", 13), head(pre, "Pre"), head(mid, mid != null ? mid.Stage : "Mid"),
+                head(post, "Post"), Ui.Muted("Pre → Post", 13) });
             // Each item set holds 14 step rows followed by the group rows, so index i at 14 or
             // above maps to GroupNames[i − 14].
             int total = 14 + Dorlerio.Core.LtaMath.Groups.Length;

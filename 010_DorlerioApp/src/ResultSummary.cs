@@ -40,6 +40,7 @@ namespace Dorlerio.App
         public bool Skipped;
         public int Step;
         public string Source = "";
+        public string Note = "";
         public double? Sd;
         /// <summary>
         /// As a worked case, an SD of 30 over a mean of 150 gives a value of 20.

@@ -177,7 +177,7 @@ namespace Dorlerio.App {
                 // index 0–4 is sent as tone 1–5.
                 DispatcherTimer preview = SoundPreview.Debounce(async () => {
                     if (setVolumes.IsChecked != true) return;
-                    await SoundPreview.McuAsync(shell.Devices.Client, index + 1, (int)volumes[index].Value, restore: true);
+                    await SoundPreview.McuAsync(shell.Devices.Client, index + 1, (int)volumes[index].Value, setVolume: true);
                 });
                 volumes[i].ValueChanged += (_, _) => {
                     volumeValues[index].Text = ((int)volumes[index].Value)

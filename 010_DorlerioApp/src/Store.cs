@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 using Dorlerio.Core;
+using Dorlerio.Feedback;
 
 namespace Dorlerio.App {
     /// <summary>
@@ -219,12 +220,12 @@ namespace Dorlerio.App {
         /// <summary>Which of the five cards a classified hit falls under.</summary>
         public static int CardOf(TimingHit hit, SessionSettings settings) {
             Grade g = TimingRules.Classify(hit, settings);
-            // Card 2 holds misses whatever their sign; a positive ErrorMs goes to card 1 if
-            // late-graded, otherwise card 0, and zero or negative errors go to card 3 if
-            // late-graded, otherwise card 4.
-            if (g == Grade.Miss) return 2;
-            if (hit.ErrorMs > 0) return g == Grade.Late ? 1 : 0;
-            return g == Grade.Late ? 3 : 4;
+            // Card 2 holds SOB hits whatever their sign; a positive ErrorMs goes to card 1 if
+            // OB, otherwise card 0, and zero or negative errors go to card 3 if OB, otherwise
+            // card 4.
+            if (g == Grade.SOB) return 2;
+            if (hit.ErrorMs > 0) return g == Grade.OB ? 1 : 0;
+            return g == Grade.OB ? 3 : 4;
         }
 
         static void Write(string file, string text) {

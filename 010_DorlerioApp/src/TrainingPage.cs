@@ -918,7 +918,7 @@ namespace Dorlerio.App
             {
                 ErrorMs = hit.ErrorMs,
                 Card = card,
-                Grade = card == 2 ? Grade.Excellent : (card == 1 || card == 3 ? Grade.Sob : Grade.Miss),
+                Grade = card == 2 ? Grade.SOB : (card == 1 || card == 3 ? Grade.OB : Grade.BB),
                 SobMs = hit.SobMs > 0 ? hit.SobMs : settings.SobMs,
                 DifficultyMs = hit.DifficultyMs > 0 ? hit.DifficultyMs : settings.DifficultyMs,
                 BeatIndex = hit.BeatIndex,
