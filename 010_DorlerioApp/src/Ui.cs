@@ -157,18 +157,16 @@ namespace Dorlerio.App
                 { "Secondary", ButtonStyle("Ground", "Line", Brush("Ink"), Brush("Line")) },
                 { "Round", Round() },
                 { "Switch", Switch() },
-                { "Segment", Choice(typeof(RadioButton), 9, "Surface", null, new Thickness(14, 7, 14, 7)) },
-                { "Chip", Choice(typeof(ToggleButton), 999, "AccentSoft", "Line", new Thickness(12, 6, 12, 6)) },
-                { "Nav", Choice(typeof(RadioButton), 10, "AccentSoft", null, new Thickness(12, 10, 12, 10)) },
+                { "Segment", Choice(typeof(RadioButton), 9, "Surface", null, new Thickness(14, 7, 14, 7), 14, HorizontalAlignment.Center) },
+                { "Chip", Choice(typeof(ToggleButton), 999, "AccentSoft", "Line", new Thickness(12, 6, 12, 6), 14, HorizontalAlignment.Center) },
+                { "Nav", Choice(typeof(RadioButton), 10, "AccentSoft", null, new Thickness(12, 10, 12, 10), 15, HorizontalAlignment.Left) },
                 { "BareText", BareText() },
             };
-            styles["Nav"].Setters.Add(new Setter(Control.FontSizeProperty, 15.0));
-            styles["Nav"].Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
             return styles;
         }
 
-        // A Border that takes the control's Background, BorderBrush, Padding and content alignment.
-        static FrameworkElementFactory Chrome(double radius, out FrameworkElementFactory content)
+        // A rounded Border that takes the control's Background, BorderBrush, Padding and content alignment.
+        static FrameworkElementFactory Chrome(double radius)
         {
             var border = new FrameworkElementFactory(typeof(Border));
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
@@ -176,24 +174,27 @@ namespace Dorlerio.App
             border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
             border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
             border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-            content = new FrameworkElementFactory(typeof(ContentPresenter));
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(FrameworkElement.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
             content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             border.AppendChild(content);
             return border;
         }
 
-        static Style Base(System.Type type, FrameworkElementFactory root, Brush background, Brush foreground, Thickness padding)
+        static Style Base(System.Type type, double radius, Brush background, Brush foreground, Brush border, Thickness padding,
+                          HorizontalAlignment content, double fontSize)
         {
             var style = new Style(type);
             style.Setters.Add(new Setter(Control.BackgroundProperty, background));
             style.Setters.Add(new Setter(Control.ForegroundProperty, foreground));
-            style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
+            if (border != null) style.Setters.Add(new Setter(Control.BorderBrushProperty, border));
+            style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(border != null ? 1 : 0)));
             style.Setters.Add(new Setter(Control.PaddingProperty, padding));
             style.Setters.Add(new Setter(Control.FontFamilyProperty, Font));
-            style.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
+            style.Setters.Add(new Setter(Control.FontSizeProperty, fontSize));
+            style.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, content));
             style.Setters.Add(new Setter(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand));
-            style.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(type) { VisualTree = root }));
+            style.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(type) { VisualTree = Chrome(radius) }));
             var disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             disabled.Setters.Add(new Setter(UIElement.OpacityProperty, 0.45));
             style.Triggers.Add(disabled);
@@ -202,15 +203,8 @@ namespace Dorlerio.App
 
         static Style ButtonStyle(string background, string hover, Brush foreground, Brush border)
         {
-            FrameworkElementFactory content;
-            var style = Base(typeof(Button), Chrome(12, out content), Brush(background), foreground, new Thickness(22, 0, 22, 0));
-            style.Setters.Add(new Setter(Control.FontSizeProperty, 15.0));
+            var style = Base(typeof(Button), 12, Brush(background), foreground, border, new Thickness(22, 0, 22, 0), HorizontalAlignment.Center, 15);
             style.Setters.Add(new Setter(Control.FontWeightProperty, FontWeights.SemiBold));
-            if (border != null)
-            {
-                style.Setters.Add(new Setter(Control.BorderBrushProperty, border));
-                style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
-            }
             var over = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             over.Setters.Add(new Setter(Control.BackgroundProperty, Brush(hover)));
             style.Triggers.Add(over);
@@ -219,8 +213,7 @@ namespace Dorlerio.App
 
         static Style Round()
         {
-            FrameworkElementFactory content;
-            var style = Base(typeof(Button), Chrome(999, out content), Brush("Surface"), Brush("Ink"), new Thickness(0));
+            var style = Base(typeof(Button), 999, Brush("Surface"), Brush("Ink"), null, new Thickness(0), HorizontalAlignment.Center, 15);
             var over = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             over.Setters.Add(new Setter(UIElement.OpacityProperty, 0.85));
             style.Triggers.Add(over);
@@ -228,17 +221,10 @@ namespace Dorlerio.App
         }
 
         // RadioButton or ToggleButton drawn as a rounded face that fills when checked.
-        static Style Choice(System.Type type, double radius, string checkedKey, string borderKey, Thickness padding)
+        static Style Choice(System.Type type, double radius, string checkedKey, string borderKey, Thickness padding, double fontSize, HorizontalAlignment alignment)
         {
-            FrameworkElementFactory content;
-            var style = Base(type, Chrome(radius, out content), Brushes.Transparent, Brush("Muted"), padding);
-            style.Setters.Add(new Setter(Control.FontSizeProperty, 14.0));
-            if (borderKey != null)
-            {
-                style.Setters.Add(new Setter(Control.BackgroundProperty, Brush("Surface")));
-                style.Setters.Add(new Setter(Control.BorderBrushProperty, Brush(borderKey)));
-                style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
-            }
+            var style = Base(type, radius, borderKey != null ? Brush("Surface") : Brushes.Transparent, Brush("Muted"),
+                             borderKey != null ? Brush(borderKey) : null, padding, alignment, fontSize);
             var on = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
             on.Setters.Add(new Setter(Control.BackgroundProperty, Brush(checkedKey)));
             on.Setters.Add(new Setter(Control.ForegroundProperty, Brush(checkedKey == "Surface" ? "Ink" : "AccentDark")));

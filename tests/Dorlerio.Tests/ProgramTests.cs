@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Dorlerio.App;
 using Xunit;
 
@@ -30,11 +31,11 @@ namespace Dorlerio.Tests
     public class McuLicenseTests
     {
         [Fact]
-        public void UnknownPairsAreNotPaired()
+        public async Task UnknownPairsAreNotPaired()
         {
-            Assert.Equal(McuCheck.NotPaired, McuLicense.CheckAsync("  ").Result);
+            Assert.Equal(McuCheck.NotPaired, await McuLicense.CheckAsync("  "));
             // No list holds this serial, and the list's host cannot be reached from here.
-            Assert.Equal(McuCheck.NotPaired, McuLicense.CheckAsync("BB00EXAMPLE01").Result);
+            Assert.Equal(McuCheck.NotPaired, await McuLicense.CheckAsync("BB00EXAMPLE01"));
         }
     }
 
@@ -73,25 +74,25 @@ namespace Dorlerio.Tests
         string Read(string name) { return File.ReadAllText(Path.Combine(program, name)); }
 
         [Fact]
-        public void CheckFindsOnlyANewerRelease()
+        public async Task CheckFindsOnlyANewerRelease()
         {
             Feed("v1.11.0");
-            var release = Updater.CheckAsync().Result;
+            var release = await Updater.CheckAsync();
             Assert.Equal("1.11.0", release.Version);
             Assert.Equal("Faster reports", release.Notes);
             Assert.Equal(Path.Combine(Path.GetDirectoryName(feed), "package.zip"), release.Package.LocalPath);
             Feed(App.App.InfoVersion);
-            Assert.Null(Updater.CheckAsync().Result);
+            Assert.Null(await Updater.CheckAsync());
             Updater.Feed = Path.Combine(folder, "nowhere", "update.json");
-            Assert.ThrowsAny<Exception>(() => Updater.CheckAsync().Wait());
+            await Assert.ThrowsAnyAsync<Exception>(() => Updater.CheckAsync());
         }
 
         [Fact]
-        public void PrepareSwapsTheFilesAndRemoveRetiredCleansUp()
+        public async Task PrepareSwapsTheFilesAndRemoveRetiredCleansUp()
         {
             Feed("1.11.0");
             Package("Dorlerio.App.exe", "feedback/Dorlerio.Feedback.Sea.dll", "data/trainees.json");
-            Updater.PrepareAsync(Updater.CheckAsync().Result).Wait();
+            await Updater.PrepareAsync(await Updater.CheckAsync());
 
             Assert.Equal("new Dorlerio.App.exe", Read("Dorlerio.App.exe"));
             Assert.Equal("old exe", Read("Dorlerio.App.exe.retired"));
@@ -106,17 +107,17 @@ namespace Dorlerio.Tests
         }
 
         [Fact]
-        public void AFailedUpdateLeavesTheProgramAsItWas()
+        public async Task AFailedUpdateLeavesTheProgramAsItWas()
         {
             Feed("1.11.0");
-            var release = Updater.CheckAsync().Result;
+            var release = await Updater.CheckAsync();
             Package("Dorlerio.Core.dll");
-            Assert.Throws<AggregateException>(() => Updater.PrepareAsync(release).Wait());
+            await Assert.ThrowsAsync<InvalidDataException>(() => Updater.PrepareAsync(release));
             Assert.Equal("old core", Read("Dorlerio.Core.dll"));
 
             // "feedback" is a folder in the program, so that file cannot be put in place: all is put back.
             Package("Dorlerio.App.exe", "Dorlerio.Core.dll", "feedback");
-            Assert.Throws<AggregateException>(() => Updater.PrepareAsync(release).Wait());
+            await Assert.ThrowsAnyAsync<IOException>(() => Updater.PrepareAsync(release));
             Assert.Equal("old exe", Read("Dorlerio.App.exe"));
             Assert.Equal("old core", Read("Dorlerio.Core.dll"));
             Assert.Empty(Directory.GetFiles(program, "*.retired", SearchOption.AllDirectories));
