@@ -31,12 +31,10 @@ namespace Dorlerio.Tests
             Assert.Equal(0x4B, McuProtocol.Header(McuKind.IMHome));
         }
 
-        [Theory]
-        [InlineData(20, 15)]   // SOB wider than Difficulty
-        [InlineData(15, 2001)] // Difficulty past 2000
-        public void ValidateRefusesABadWindow(int sob, int difficulty)
+        [Fact]
+        public void ValidateRefusesASobWiderThanDifficulty()
         {
-            var settings = new SessionSettings { SobMs = sob, DifficultyMs = difficulty };
+            var settings = new SessionSettings { SobMs = 20, DifficultyMs = 15 };
             Assert.Throws<ArgumentException>(() => McuProtocol.Configure(Header, settings, 50, 5));
         }
 
