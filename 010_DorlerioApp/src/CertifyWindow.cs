@@ -90,7 +90,7 @@ namespace Dorlerio.App
             Loaded += (s, e) => name.Focus();
         }
 
-        private static TextBox Field(bool multiline = false)
+        internal static TextBox Field(bool multiline = false)
         {
             return new TextBox
             {
@@ -100,7 +100,7 @@ namespace Dorlerio.App
             };
         }
 
-        private static StackPanel Labeled(string label, UIElement input)
+        internal static StackPanel Labeled(string label, UIElement input)
         {
             return Ui.Stack(Orientation.Vertical, 4, Ui.Muted(label, 13), input);
         }

@@ -15,7 +15,7 @@ namespace Dorlerio.App {
         private readonly TextBlock count = Ui.Muted("", 13);
         private readonly Border form;
         private readonly TextBlock formTitle = Ui.Text("", 18, FontWeights.Bold, "Ink");
-        private readonly TextBox name = Field(), externalId = Field(), birth = Field(), notes = Field(true);
+        private readonly TextBox name = CertifyWindow.Field(), externalId = CertifyWindow.Field(), birth = CertifyWindow.Field(), notes = CertifyWindow.Field(true);
         private readonly ComboBox gender = Choice("", "M", "F"), hand = Choice("", "R", "L");
         // The trainee the form edits; null while it makes a new one.
         private TraineeProfile editing;
@@ -160,13 +160,6 @@ namespace Dorlerio.App {
             Fill();
         }
 
-        private static TextBox Field(bool multiline = false) {
-            return new TextBox {
-                FontSize = 15, Padding = new Thickness(8, 6, 8, 6),
-                AcceptsReturn = multiline, TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
-            };
-        }
-
         private static ComboBox Choice(params string[] values) {
             var box = new ComboBox { FontSize = 15, Padding = new Thickness(8, 6, 8, 6) };
             foreach (string v in values) box.Items.Add(v);
@@ -175,7 +168,7 @@ namespace Dorlerio.App {
         }
 
         private static StackPanel Labeled(string label, UIElement input) {
-            StackPanel field = Ui.Stack(Orientation.Vertical, 4, Ui.Muted(label, 13), input);
+            StackPanel field = CertifyWindow.Labeled(label, input);
             field.Margin = new Thickness(0, 0, 0, 12);
             return field;
         }
