@@ -9,6 +9,7 @@ namespace Dorlerio.App {
         private readonly Shell shell;
         private readonly StackPanel rows = new StackPanel();
         private List<TrainingPlan> templates;
+        private TrainingPlan editing;
 
         public PlansPage(Shell shell) {
             this.shell = shell;
@@ -42,6 +43,7 @@ namespace Dorlerio.App {
 
         private void Fill() {
             rows.Children.Clear();
+            if (editing != null) { Editor(editing); return; }
             if (templates.Count == 0) rows.Children.Add(Ui.Muted("아직 템플릿이 없습니다. New standard template로 추가하세요.", 14));
             foreach (TrainingPlan plan in templates) rows.Children.Add(Row(plan));
         }
@@ -51,6 +53,11 @@ namespace Dorlerio.App {
             row.Children.Add(Ui.At(Ui.Stack(Ui.Text(plan.Name, 17, FontWeights.SemiBold, "Ink"),
                 Ui.Muted(plan.TrainingVisits + " training visits · " + plan.TotalTasks + " tasks", 13)), 0));
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            Button edit = Ui.Secondary("Edit");
+            edit.Height = 36;
+            edit.Margin = new Thickness(0, 0, 8, 0);
+            edit.Click += (s, e) => { editing = plan; Fill(); };
+            buttons.Children.Add(edit);
             if (shell.Trainee != null) {
                 Button assign = Ui.Primary("Assign");
                 assign.Height = 36;
@@ -72,6 +79,62 @@ namespace Dorlerio.App {
                 Child = row, Background = Ui.Brush("Ground"), CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(16, 10, 12, 10), Margin = new Thickness(0, 0, 0, 8),
             };
+        }
+
+        // One template's visits and tasks, where assessments are added and task kinds set, as ThirtyVisits places them.
+        private void Editor(TrainingPlan plan) {
+            Grid head = Ui.Columns(Ui.Star(1), GridLength.Auto);
+            head.Children.Add(Ui.At(Ui.Text(plan.Name, 20, FontWeights.Bold, "Ink"), 0));
+            Button back = Ui.Secondary("Back to templates");
+            back.Height = 36;
+            back.Click += (s, e) => { editing = null; Fill(); };
+            head.Children.Add(Ui.At(back, 1));
+            rows.Children.Add(head);
+
+            bool any = plan.Visits.Count > 0;
+            Button pre = Ui.Secondary("+ LTA Pre"), post = Ui.Secondary("+ LTA Post");
+            pre.Height = post.Height = 36;
+            pre.IsEnabled = any && !plan.HasStage("Pre");
+            post.IsEnabled = any && !plan.HasStage("Post");
+            pre.Click += (s, e) => { plan.Visits[0].Tasks.InsertRange(0, TrainingPlan.LtaTasks("Pre")); Save(); };
+            post.Click += (s, e) => { plan.Visits[plan.Visits.Count - 1].Tasks.AddRange(TrainingPlan.LtaTasks("Post")); Save(); };
+            StackPanel stages = Ui.Row(8, pre, post);
+            stages.Margin = new Thickness(0, 12, 0, 8);
+            rows.Children.Add(stages);
+
+            for (int i = 0; i < plan.Visits.Count; i++) {
+                PlanVisit visit = plan.Visits[i];
+                Grid title = Ui.Columns(Ui.Star(1), GridLength.Auto);
+                title.Margin = new Thickness(0, 16, 0, 6);
+                title.Children.Add(Ui.At(Ui.Text(plan.VisitName(i), 17, FontWeights.SemiBold, "Ink"), 0));
+                Button mid = Ui.Secondary("+ LTA Mid");
+                mid.Height = 32;
+                mid.Click += (s, e) => { visit.Tasks.AddRange(TrainingPlan.LtaTasks(plan.NextMidStage())); Save(); };
+                title.Children.Add(Ui.At(mid, 1));
+                rows.Children.Add(title);
+                foreach (PlanTask task in visit.Tasks) rows.Children.Add(TaskRow(task));
+            }
+        }
+
+        private Grid TaskRow(PlanTask task) {
+            Grid row = Ui.Columns(Ui.Star(1), GridLength.Auto, GridLength.Auto);
+            row.Margin = new Thickness(0, 0, 0, 4);
+            row.Children.Add(Ui.At(Ui.Text(task.Title, 14), 0));
+            TextBlock reps = Ui.Muted(task.Settings.Repetitions + " reps", 13);
+            reps.Margin = new Thickness(12, 0, 12, 0);
+            reps.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(Ui.At(reps, 1));
+            if (task.Kind != "LTA") {
+                ComboBox kind = TraineesPage.Choice("RT", "ST1", "ST2");
+                kind.SelectedItem = task.Kind;
+                kind.SelectionChanged += (s, e) => {
+                    task.Kind = (string)kind.SelectedItem;
+                    PlanTask.ApplyFixedFeedback(task);
+                    Save();
+                };
+                row.Children.Add(Ui.At(kind, 2));
+            }
+            return row;
         }
 
         private void Save() {

@@ -160,7 +160,7 @@ namespace Dorlerio.App {
             Fill();
         }
 
-        private static ComboBox Choice(params string[] values) {
+        internal static ComboBox Choice(params string[] values) {
             var box = new ComboBox { FontSize = 15, Padding = new Thickness(8, 6, 8, 6) };
             foreach (string v in values) box.Items.Add(v);
             box.SelectedIndex = 0;
