@@ -166,7 +166,7 @@ namespace Dorlerio.Feedback.Sea {
 
 		private static LinearGradientBrush Vertical(params object[] stops) {
 			var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
-			for (int i = 0; i < stops.Length; i += 2) brush.GradientStops.Add(new GradientStop((Color)stops[i], (double)stops[i + 1]));
+			for (int i = 0; i < stops.Length; i += 2) brush.GradientStops.Add(new GradientStop((Color)stops[i], Convert.ToDouble(stops[i + 1], CultureInfo.InvariantCulture)));
 			brush.Freeze();
 			return brush;
 		}
@@ -436,7 +436,7 @@ namespace Dorlerio.Feedback.Sea {
 				var splashScale = (ScaleTransform)((TransformGroup)splashes[i].RenderTransform).Children[0];
 				var splashMove = (TranslateTransform)((TransformGroup)splashes[i].RenderTransform).Children[1];
 				if (t < 0 || t > 1) {
-					if (dolphins[i].Opacity != 0) {
+					if (dolphins[i].Opacity != 0 || splashes[i].Opacity != 0) {
 						dolphins[i].Opacity = 0;
 						splashes[i].Opacity = 0;
 					}
