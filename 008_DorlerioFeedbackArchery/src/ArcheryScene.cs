@@ -737,7 +737,7 @@ namespace Dorlerio.Feedback.Archery
 
             // The flap swings every other pennant the opposite way and dies out over 900 ms after
             // each pulse.
-            double flap = Math.Sin(Math.Max(0, now - pulseAt) / 180) * Kit.Fade(now - pulseAt, 900);
+            double flap = Math.Sin(Math.Max(0, Math.Min(900, now - pulseAt)) / 180) * Kit.Fade(now - pulseAt, 900);
             for (int i = 0; i < pennants.Count; i++) pennants[i].Angle = flap * (i % 2 == 0 ? 7 : -7);
 
             foreach (Popup popup in popups)
