@@ -166,9 +166,9 @@ namespace Dorlerio.Feedback.Rocket
             // to 0.
             flash.Opacity = warp >= 0 && warp < 0.25 ? 0.75 * (1 - warp / 0.25) : 0;
             warpRing.Opacity = warp >= 0 && warp <= 0.6 ? 1 - warp / 0.6 : 0;
-            // Ring scale keeps growing after the warp, but its opacity is already 0 past 60% (1560
-            // ms).
-            warpRingScale.ScaleX = warpRingScale.ScaleY = 0.3 + 9.0 * Math.Max(0, warp);
+            // Ring scale keeps growing to the end of the warp, but its opacity is already 0 past
+            // 60% (1560 ms).
+            warpRingScale.ScaleX = warpRingScale.ScaleY = 0.3 + 9.0 * Math.Max(0, Math.Min(1, warp));
 
             // Scrolling rate multiplies the eased speed by up to 5× in a surge and up to 17× in a
             // warp.
