@@ -124,9 +124,9 @@ public static class McuProtocol {
         if (!Envelope(raw, header) || raw[3] != command || raw[4] != channel) return false;
         // The end mark position encodes the body length: it sits at 5 plus the body size.
         if (command == 0x0D || command == 0x0F) return EndsAt(raw, 13); // 8-byte response body
-        if (command == 3) return EndsAt(raw, 7); // 4-byte response body
+        if (command == 3) return EndsAt(raw, 7); // 2-byte response body, the master level
         if (command == 0x11 && channel == 1) return EndsAt(raw, 7);
-        return EndsAt(raw, 6); // all ordinary 2-byte responses
+        return EndsAt(raw, 6); // all ordinary 1-byte responses, the accept byte
     }
     public static string Text(byte[] reply) {
         // All eight metadata bytes must be printable ASCII (32 to 126); anything else throws

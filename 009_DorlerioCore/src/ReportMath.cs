@@ -29,9 +29,12 @@ namespace Dorlerio.Core
                 case "BTB": return tasks.Max(t => (double)t.Metrics.Btb);
                 case "Boost": return tasks.Sum(t => (double)t.Metrics.Boost);
                 case "SOB count": return tasks.Sum(t => (double)t.Metrics.Sob);
-                // No zero-hit guard: when total hits is zero this yields NaN or infinity, not
-                // null.
-                case "SOB %": return 100.0 * tasks.Sum(t => (double)t.Metrics.Sob) / tasks.Sum(t => (double)t.Metrics.Hits);
+                // With no hits at all the share is null, not NaN.
+                case "SOB %":
+                {
+                    double hits = tasks.Sum(t => (double)t.Metrics.Hits);
+                    return hits > 0 ? 100.0 * tasks.Sum(t => (double)t.Metrics.Sob) / hits : (double?)null;
+                }
                 case "Boost / minute":
                     // Any task without a positive duration makes the whole rate unknown rather
                     // than skewing it.

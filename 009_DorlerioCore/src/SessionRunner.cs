@@ -55,7 +55,7 @@ namespace Dorlerio.Core
                 if (wasRunning) await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0, new byte[0])).ConfigureAwait(false);
                 // The change is recorded whether or not the session was running; only a session
                 // that was running is reconfigured afterwards.
-                lock (sync) engine.Change(repetitions, sobMs, client.Now);
+                lock (sync) engine.Change(next.Repetitions, sobMs, client.Now);
             }
             finally { operations.Release(); }
             if (wasRunning) await ConfigureAsync(leadIn).ConfigureAwait(false);
