@@ -92,8 +92,8 @@ namespace Dorlerio.App
                 handles[i] = h;
                 Children.Add(h);
             }
-            // A saved raise below zero is treated as zero; SetScale then calls Place, which
-            // applies it.
+            // A saved raise below zero is treated as zero; SetScale then caps it for the scale and
+            // calls Place, which applies it.
             raise = Math.Max(0, DisplayPrefs.Current.CardRaise);
             SetScale(DisplayPrefs.Current.CardScale);
         }
@@ -152,7 +152,7 @@ namespace Dorlerio.App
             s = Math.Max(MinScale, Math.Min(MaxScale, s));
             size.ScaleX = size.ScaleY = s;
             DisplayPrefs.Current.CardScale = s;
-            Place();
+            SetRaise(raise);
         }
 
         private void Place()

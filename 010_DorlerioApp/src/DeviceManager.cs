@@ -80,6 +80,8 @@ namespace Dorlerio.App
                 }
                 newClient = new McuClient(devices[0], Clock);
                 await newClient.IdentifyAsync();
+                // A manager disposed during the await keeps no client.
+                if (!enabled) { newClient.Dispose(); return; }
                 Client = newClient;
                 // Cleared once ownership moves to Client so the catch block never disposes the
                 // live connection.

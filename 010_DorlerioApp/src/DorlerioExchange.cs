@@ -160,9 +160,9 @@ namespace Dorlerio.App
 
         public static Dictionary<string, object> Manifest(Sqlite db, bool data)
         {
-            // The DorlerioExchange table is always included. HostwareVersion is included only when
+            // The DorlerioExchange table is always left out. HostwareVersion is left out only when
             // computing the data digest. Both names are matched case-insensitively.
-            Func<string, bool> included = table =>
+            Func<string, bool> leftOut = table =>
                 Managed(table) || (data && string.Equals(table, "HostwareVersion", StringComparison.OrdinalIgnoreCase));
             var pragmas = new Dictionary<string, object>
             {
@@ -174,8 +174,8 @@ namespace Dorlerio.App
             foreach (var item in db.Rows("SELECT type, name, tbl_name, sql FROM sqlite_master"))
             {
                 // Schema entries are kept only for objects whose tbl_name falls outside the
-                // included set.
-                if (!included(Sqlite.Value.AsText(item, "tbl_name")))
+                // left-out set.
+                if (!leftOut(Sqlite.Value.AsText(item, "tbl_name")))
                 {
                     schema.Add(new Dictionary<string, object>
                     {
@@ -193,7 +193,7 @@ namespace Dorlerio.App
             foreach (var entry in db.Rows("SELECT name FROM sqlite_master WHERE type = 'table'"))
             {
                 var table = Sqlite.Value.AsText(entry, "name");
-                if (!included(table)) { continue; }
+                if (leftOut(table)) { continue; }
                 // Identifiers are double-quoted with embedded quotes doubled, so a name such as
                 // a"b becomes "a""b".
                 var quoted = "\"" + table.Replace("\"", "\"\"") + "\"";
@@ -285,7 +285,7 @@ namespace Dorlerio.App
         }
 
         /// <summary>
-        /// The standard digest leaves out HostwareVersion, and the data digest includes it. Both
+        /// The standard digest includes HostwareVersion, and the data digest leaves it out. Both
         /// carry the "/2" format labels, so changing the manifest layout calls for new labels.
         /// </summary>
         public static string StandardDigest(Sqlite db) { return Hash("dorlerio.sqlite.all/2", Manifest(db, false)); }
@@ -322,7 +322,7 @@ namespace Dorlerio.App
                     var manifest = Canonical(Manifest(db, false));
                     var expected = File.ReadAllBytes(Path.Combine(folder, ((string)file["manifest"]).Replace('/', Path.DirectorySeparatorChar)));
                     // On failure, the label also gives the index of the first byte that differs.
-                    check(manifest.SequenceEqual(expected), "manifest bytes " + file["file"] + (manifest.SequenceEqual(expected) ? "" : " (first difference at byte " + Enumerable.Range(0, Math.Min(manifest.Length, expected.Length)).FirstOrDefault(i => manifest[i] != expected[i]) + ")"));
+                    check(manifest.SequenceEqual(expected), "manifest bytes " + file["file"] + (manifest.SequenceEqual(expected) ? "" : " (first difference at byte " + Enumerable.Range(0, Math.Min(manifest.Length, expected.Length)).Where(i => manifest[i] != expected[i]).DefaultIfEmpty(Math.Min(manifest.Length, expected.Length)).First() + ")"));
                     check(StandardDigest(db) == (string)file["standard_digest_v2"], "standard_digest " + file["file"]);
                     check(DataDigest(db) == (string)file["data_digest_v2"], "data_digest " + file["file"]);
                 }

@@ -651,10 +651,10 @@ namespace Dorlerio.App
                 {
                     if (row["Notes"] == null || Sqlite.Value.AsText(row, "Notes") != (task.Note ?? ""))
                     {
-                        // NotesFixed counts only a NULL that stays empty. A NULL replaced by a
-                        // real note still has its row recorded.
-                        if (row["Notes"] == null && (task.Note ?? "").Length == 0) outcome.NotesFixed++;
-                        if (row["Notes"] == null) fixedNote = true;
+                        // NotesFixed counts only a NULL that stays empty, and only such a row is
+                        // recorded. A NULL replaced by a real note is not.
+                        fixedNote = row["Notes"] == null && (task.Note ?? "").Length == 0;
+                        if (fixedNote) outcome.NotesFixed++;
                         row["Notes"] = Sqlite.Value.Text(task.Note ?? "");
                     }
                 }
@@ -722,10 +722,11 @@ namespace Dorlerio.App
             {
                 long id = (long)Sqlite.Value.Decode(rowid);
                 // If a rowid has already been used in this table, the row is inserted without one
-                // and gets a new id, instead of failing on a duplicate key.
+                // and gets a new id, instead of failing on a duplicate key. That id is taken too.
                 if (!ids.Add(id)) next.Remove("#rowid");
             }
             db.InsertRow(table, next);
+            ids.Add(db.LastRowId);
         }
 
         private static string Padded(string text)

@@ -183,24 +183,24 @@ namespace Dorlerio.App
 
             for (int v = 1; v <= 30; v++)
             {
-                // Visits 1 to 5 get 50 repetitions and 300, visits 6 to 10 get 30 and 200, and
+                // Visits 1 to 5 get SOB 50 and Difficulty 300, visits 6 to 10 get 30 and 200, and
                 // later visits get 15 and 100.
-                int reps = v <= 5 ? 50 : v <= 10 ? 30 : 15;
-                int sob = v <= 5 ? 300 : v <= 10 ? 200 : 100;
+                int sob = v <= 5 ? 50 : v <= 10 ? 30 : 15;
+                int difficulty = v <= 5 ? 300 : v <= 10 ? 200 : 100;
                 var visit = new PlanVisit();
 
                 visit.Tasks.Add(Task("ST1", 1, 54, 15, 100, false, false));
                 visit.Tasks.Add(Task("ST2", 1, 54, 15, 100, false, true));
 
                 // movements 1 and 4 first; automatic difficulty from visit 26 on
-                visit.Tasks.Add(Task("RT", 1, 486, reps, sob, v >= 26, true));
-                visit.Tasks.Add(Task("RT", 4, 486, reps, sob, v >= 26, true));
+                visit.Tasks.Add(Task("RT", 1, 486, sob, difficulty, v >= 26, true));
+                visit.Tasks.Add(Task("RT", 4, 486, sob, difficulty, v >= 26, true));
 
                 // the remaining movements, two of them in turn at 45 instead of 44
                 int harder = ((v - 1) * 2) % big.Length;
                 int harder2 = (harder + 1) % big.Length;
                 for (int i = 0; i < big.Length; i++)
-                    visit.Tasks.Add(Task("RT", big[i], (i == harder || i == harder2) ? 45 : 44, reps, sob, v >= 26, true));
+                    visit.Tasks.Add(Task("RT", big[i], (i == harder || i == harder2) ? 45 : 44, sob, difficulty, v >= 26, true));
 
                 // The Pre assessment is inserted at the start, so it runs before visit 1's
                 // training. The other stages are appended after their visit's tasks.

@@ -86,9 +86,10 @@ namespace Dorlerio.App
             Children.Add(Ui.At(header, 0));
 
             // With no records at all, the chips and hosts are never built, and period and exercise
-            // stay null. Refresh and BuildDocument must not run in this state.
+            // stay null. Refresh and BuildDocument must not run in this state, so Print is off.
             if (all.Count == 0)
             {
+                print.IsEnabled = false;
                 var empty = Ui.Muted("아직 기록이 없습니다. 훈련을 마치면 여기에서 그래프와 표로 볼 수 있습니다.", 15);
                 empty.Margin = new Thickness(0, 24, 0, 0);
                 Children.Add(Ui.At(empty, 0, 1));

@@ -363,7 +363,7 @@ namespace Dorlerio.App
 				// Tasks without a plan entry are remembered under the kind "RT".
 				trainee.RememberLast(settings, task != null ? task.Kind : "RT", page.LastDifficulty);
 				try { Store.Save(trainee); }
-				catch (Exception) { }
+				catch (Exception e) { App.Log("remember: " + e.GetBaseException().Message); }
 				ResultSummary saved = null;
 				string saveError = null;
 				try
@@ -458,7 +458,7 @@ namespace Dorlerio.App
 			if (task == null || task.ResultFile != null) return;
 			task.Skipped = true;
 			try { Store.Save(Trainee); }
-			catch (Exception) { }
+			catch (Exception e) { App.Log("skip: " + e.GetBaseException().Message); }
 		}
 
 		// From the LTA result: the full pairing + CES report for one assessment.

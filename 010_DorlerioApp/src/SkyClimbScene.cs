@@ -360,8 +360,8 @@ namespace Dorlerio.App
         private static double PositionOf(double errorMs)
         {
             // Errors are clamped to Range, 300 ms, and the 0.7 power spreads small errors wider.
-            // For example, 100 ms gives (1/3)^0.7 ≈ 0.46, which is about 175 px from center. A
-            // late hit, with a positive error, moves left, since the sign is subtracted.
+            // For example, 100 ms gives (1/3)^0.7 ≈ 0.46, which is about 175 px from center. An
+            // early hit, with a positive error, moves left under Early, since the sign is subtracted.
             double t = Math.Min(Math.Abs(errorMs), Range) / Range;
             // A zero error has sign 0 and stays at Center.
             return Center - Math.Sign(errorMs) * Math.Pow(t, 0.7) * Reach;

@@ -61,7 +61,8 @@ namespace Dorlerio.App
         }
 
         // SQLite URI는 경로를 퍼센트 인코딩해야 합니다(한글·공백 등).
-        private static string FileUri(string file) { return "file:" + System.Uri.EscapeUriString(file.Replace('\\', '/')); }
+        // '?'와 '#'도 이스케이프하고, 네트워크 공유(//서버/공유)는 빈 authority 뒤에 둡니다.
+        private static string FileUri(string file) { var path = file.Replace('\\', '/'); return "file:" + (path.StartsWith("//") ? "//" : "") + System.Uri.EscapeUriString(path).Replace("?", "%3f").Replace("#", "%23"); }
 
         // 파일을 건드리지(잠그지) 않고 읽기 전용으로 엽니다.
         public static Sqlite OpenReadOnly(string file) { return new Sqlite(FileUri(file) + "?mode=ro&immutable=1", ReadOnly); }
@@ -84,7 +85,7 @@ namespace Dorlerio.App
                 // backup handle is released even when the copy failed.
                 var state = sqlite3_backup_step(backup, -1);
                 sqlite3_backup_finish(backup);
-                if (state != Done) throw new InvalidDataException("IMPro 파일을 복사하지 못했습니다 (" + state + "): " + source.Error());
+                if (state != Done) throw new InvalidDataException("IMPro 파일을 복사하지 못했습니다 (" + state + "): " + target.Error());
             }
         }
 
@@ -93,7 +94,7 @@ namespace Dorlerio.App
         public static Sqlite CreateNew(string file)
         { if (File.Exists(file)) throw new IOException(file + " already exists."); return new Sqlite(FileUri(file), ReadWrite | Create); }
 
-        private string Error() { return Marshal.PtrToStringAnsi(sqlite3_errmsg(db)); }
+        private string Error() { var text = sqlite3_errmsg(db); var length = 0; while (Marshal.ReadByte(text, length) != 0) length++; var bytes = new byte[length]; Marshal.Copy(text, bytes, 0, length); return Encoding.UTF8.GetString(bytes); }
 
         private IntPtr Prepare(string sql)
         {

@@ -702,7 +702,11 @@ namespace Dorlerio.App
             rewardsBox.Click += delegate
             {
                 settings.ShowRewards = rewardsBox.IsChecked == true;
-                foreach (IFeedbackScene scene in scenes.Values) Safe(() => scene.Rewards = settings.ShowRewards);
+                foreach (KeyValuePair<string, IFeedbackScene> pair in scenes.ToList())
+                {
+                    try { pair.Value.Rewards = settings.ShowRewards; }
+                    catch (Exception ex) { DisableScene(pair.Key, ex); }
+                }
                 foreach (Path pin in milestones) pin.Visibility = settings.ShowRewards ? Visibility.Visible : Visibility.Collapsed;
             };
 
@@ -849,7 +853,11 @@ namespace Dorlerio.App
                 }
                 catch (Exception ex) { DisableScene(id, ex); return; }
             }
-            else Safe(() => next.Begin(Task()));
+            else
+            {
+                try { next.Begin(Task()); }
+                catch (Exception ex) { DisableScene(id, ex); return; }
+            }
             foreach (KeyValuePair<string, IFeedbackScene> pair in scenes)
                 pair.Value.View.Visibility = pair.Key == id ? Visibility.Visible : Visibility.Collapsed;
             stage = next;

@@ -73,6 +73,30 @@ namespace Dorlerio.Tests
         }
 
         [Fact]
+        public void SqliteOpensAPathWithAHash()
+        {
+            string file = Path.Combine(folder, "Clinic #2.impd");
+            using (var db = Sqlite.CreateNew(file)) db.Execute("CREATE TABLE Notes(Note TEXT)");
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public void DigestsFollowTheUserTablesButNotTheExchangeTable()
+        {
+            using (var db = Sqlite.CreateNew(Path.Combine(folder, "exchange.impd")))
+            {
+                db.Execute("CREATE TABLE Notes(Note TEXT)");
+                db.Execute("CREATE TABLE DorlerioExchange(version INTEGER)");
+                db.Execute("INSERT INTO Notes VALUES ('a')");
+                string before = DorlerioExchange.DataDigest(db);
+                db.Execute("INSERT INTO DorlerioExchange VALUES (2)");
+                Assert.Equal(before, DorlerioExchange.DataDigest(db));
+                db.Execute("UPDATE Notes SET Note = 'b'");
+                Assert.NotEqual(before, DorlerioExchange.DataDigest(db));
+            }
+        }
+
+        [Fact]
         public void ImportRefusesAFileWithoutTrainees()
         {
             var error = Assert.Throws<InvalidDataException>(() => ImproImport.Read(Impd(false)));
