@@ -94,7 +94,7 @@ namespace Dorlerio.App
         public static Sqlite CreateNew(string file)
         { if (File.Exists(file)) throw new IOException(file + " already exists."); return new Sqlite(FileUri(file), ReadWrite | Create); }
 
-        private string Error() { var text = sqlite3_errmsg(db); var length = 0; while (Marshal.ReadByte(text, length) != 0) length++; var bytes = new byte[length]; Marshal.Copy(text, bytes, 0, length); return Encoding.UTF8.GetString(bytes); }
+        private string Error() { return Utf8At(sqlite3_errmsg(db), -1); }
 
         private IntPtr Prepare(string sql)
         {
