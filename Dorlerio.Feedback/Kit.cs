@@ -2,21 +2,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Math = System.Math;
+using System;
 
 namespace Dorlerio.Feedback
 {
     public static class Kit
     {
-        public static readonly System.Windows.Media.FontFamily Font =
-            new System.Windows.Media.FontFamily("Segoe UI Variable Text, Segoe UI, Malgun Gothic");
+        public static readonly FontFamily Font =
+            new FontFamily("Segoe UI Variable Text, Segoe UI, Malgun Gothic");
 
         public static readonly System.Globalization.CultureInfo Ci =
             System.Globalization.CultureInfo.InvariantCulture;
 
-        public static readonly System.Windows.Media.Color Gold      = System.Windows.Media.Color.FromRgb(245, 183,  46);
-        public static readonly System.Windows.Media.Color SoftGold  = System.Windows.Media.Color.FromRgb(255, 224, 122);
-        public static readonly System.Windows.Media.Color Good      = System.Windows.Media.Color.FromRgb(47, 181, 107);
+        public static readonly Color Gold      = Color.FromRgb(245, 183,  46);
+        public static readonly Color SoftGold  = Color.FromRgb(255, 224, 122);
+        public static readonly Color Good      = Color.FromRgb(47, 181, 107);
 
         public const double Width  = 1422;
         public const double Height = 590;
@@ -24,13 +24,13 @@ namespace Dorlerio.Feedback
         /// <summary>
         /// Inherits no value; defaults to the horizontal centre of the 1422-wide design.
         /// </summary>
-        public static readonly System.Windows.DependencyProperty FocusXProperty =
-            System.Windows.DependencyProperty.RegisterAttached(
-                "FocusX", typeof(double), typeof(Kit), new System.Windows.PropertyMetadata(Width / 2));
+        public static readonly DependencyProperty FocusXProperty =
+            DependencyProperty.RegisterAttached(
+                "FocusX", typeof(double), typeof(Kit), new PropertyMetadata(Width / 2));
 
-        public static void SetFocusX(System.Windows.DependencyObject scene, double x)
+        public static void SetFocusX(DependencyObject scene, double x)
         { scene.SetValue(FocusXProperty, x); }
-        public static double GetFocusX(System.Windows.DependencyObject scene)
+        public static double GetFocusX(DependencyObject scene)
         { return (double)scene.GetValue(FocusXProperty); }
 
         public static TextBlock Label(string text, double size, FontWeight weight, Color color)
@@ -55,9 +55,9 @@ namespace Dorlerio.Feedback
         /// </summary>
         public static readonly Color[] GradeColors =
         {
-            Color.FromRgb(214,  58,  47),   // Sob: strong red, shared by the red cards
-            Color.FromRgb(244, 193,  49),   // Ob and OB card
-            Color.FromRgb( 30, 148,  92),   // Bb and BB card
+            Color.FromRgb(214,  58,  47),   // BB: strong red, shared by the red cards
+            Color.FromRgb(244, 193,  49),   // OB, shared by the yellow cards
+            Color.FromRgb( 30, 148,  92),   // SOB, the green card
             Color.FromRgb(244, 193,  49),
             Color.FromRgb(214,  58,  47),
         };
@@ -74,7 +74,7 @@ namespace Dorlerio.Feedback
 
         /// <summary>
         /// Returns the horizontal offset that nudges the centre card's digits away from the sign of
-        /// the error: late hits (positive) lean left, early hits lean right. One-digit values shift
+        /// the error: early hits (positive) lean left, late hits lean right. One-digit values shift
         /// a full digit width, longer ones half a digit per extra digit, so "7" moves one digit and
         /// "123" moves one digit too.
         /// </summary>
@@ -204,7 +204,7 @@ namespace Dorlerio.Feedback
         readonly CardStyle style;
         bool pending;       // a judgement stamps the render clock
         readonly Border[] cards = new Border[5], inner = new Border[5];
-        readonly System.Windows.Shapes.Rectangle[] glows = new System.Windows.Shapes.Rectangle[5];
+        readonly Rectangle[] glows = new Rectangle[5];
         readonly TextBlock[] numbers = new TextBlock[5];
         readonly ScaleTransform[] scales = new ScaleTransform[5];
         readonly TranslateTransform lean = new TranslateTransform();   // shifts the centre card's digits
@@ -238,17 +238,17 @@ namespace Dorlerio.Feedback
                 // The glow scales about its own centre (254x138 halves), matching the card's
                 // centre scale.
                 scales[i] = new ScaleTransform(1, 1, 127, 69);
-                glows[i] = new System.Windows.Shapes.Rectangle
+                glows[i] = new Rectangle
                 {
                     Width = 254, Height = 138, Fill = Glow(Kit.CardFills[i]), Opacity = 0,
                     RenderTransform = scales[i],
                 };
                 // Glows go into the canvas first so that each one draws underneath every card.
-                SetLeft(glows[i], x - GlowX); SetTop(glows[i], -GlowY); Children.Add(glows[i]);   // BEFORE the card
+                SetLeft(glows[i], x - GlowX); SetTop(glows[i], -GlowY); Children.Add(glows[i]);
             }
             for (int i = 0; i < 5; i++)
             {
-                numbers[i] = Kit.Label("", GlowY, FontWeights.Normal, this.style.Number);
+                numbers[i] = Kit.Label("", 40, FontWeights.Normal, this.style.Number);
                 numbers[i].HorizontalAlignment = HorizontalAlignment.Center;
                 numbers[i].VerticalAlignment = VerticalAlignment.Center;
                 numbers[i].Margin = new Thickness(0, -4, 0, 0);   // digits have cap-height bearing
