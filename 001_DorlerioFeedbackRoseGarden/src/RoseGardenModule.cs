@@ -11,7 +11,7 @@ namespace Dorlerio.Feedback.RoseGarden {
         public string Id { get { return "rose"; } }
         public string Name { get { return "Rose Garden"; } }
         public int Order { get { return 60; } }
-        public int ApiVersion { get { return 1; } }
+        public int ApiVersion { get { return FeedbackApi.Version; } }
         /// <summary>
         /// Each call builds a new RoseGardenScene, so callers get a separate instance rather than a
         /// shared one.

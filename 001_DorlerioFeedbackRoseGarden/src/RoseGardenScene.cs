@@ -244,7 +244,7 @@ namespace Dorlerio.Feedback.RoseGarden
                 double side = r % 2 == 0 ? -1 : 1;
                 // The rose sits 38 px off the stem along the curve's normal, on alternating sides,
                 // and is lifted 6 px.
-                var at = new Point(p.X - t.Y * side * 38 + 0, p.Y + t.X * side * 38 - 6);
+                var at = new Point(p.X - t.Y * side * 38, p.Y + t.X * side * 38 - 6);
                 roses[r] = BuildRose(r, at);
                 var stalk = new Line
                 {
@@ -295,7 +295,7 @@ namespace Dorlerio.Feedback.RoseGarden
                 Children = { rose.Size, new TranslateTransform(at.X, at.Y) },
             };
 
-            var base_ = MainColor(variant);
+            var baseColor = MainColor(variant);
             for (int i = 0; i < 5; i++)
                 rose.Shape.Children.Add(new Ellipse
                 {
@@ -316,7 +316,7 @@ namespace Dorlerio.Feedback.RoseGarden
             for (int ring = 0; ring < 3; ring++)
                 for (int i = 0; i < Rings[ring]; i++, slot++)
                 {
-                    var gradient = new RadialGradientBrush(Shade(base_, 48), Shade(base_, -75))
+                    var gradient = new RadialGradientBrush(Shade(baseColor, 48), Shade(baseColor, -75))
                     {
                         GradientOrigin = new Point(0.4, 0.15), Center = new Point(0.45, 0.25),
                         RadiusX = 0.8, RadiusY = 0.8,
@@ -327,7 +327,7 @@ namespace Dorlerio.Feedback.RoseGarden
                     {
                         Data = PetalGeometry(Lengths[ring] * 0.52, Widths[ring] * 0.52),
                         Fill = gradient,
-                        Stroke = Kit.Frozen(Color.FromArgb(105, Shade(base_, -95).R, 2, Shade(base_, -20).B)),
+                        Stroke = Kit.Frozen(Color.FromArgb(105, Shade(baseColor, -95).R, 2, Shade(baseColor, -20).B)),
                         StrokeThickness = 0.8,
                         RenderTransform = new TransformGroup
                         {
@@ -347,13 +347,13 @@ namespace Dorlerio.Feedback.RoseGarden
 
             rose.Shape.Children.Add(new Ellipse
             {
-                Width = 9.36, Height = 11.96, Fill = Kit.Frozen(Shade(base_, -85)),
+                Width = 9.36, Height = 11.96, Fill = Kit.Frozen(Shade(baseColor, -85)),
                 RenderTransform = new TranslateTransform(-4.68, -6.24),
             });
             rose.Bud = new Path
             {
                 Data = Geometry.Parse("M0,25 C-31,4 -32,-35 -8,-61 C25,-48 38,4 0,25 Z"),
-                Fill = new LinearGradientBrush(base_, Shade(base_, -85), 0),
+                Fill = new LinearGradientBrush(baseColor, Shade(baseColor, -85), 0),
                 RenderTransform = new ScaleTransform(0.52, 0.52),
             };
             rose.Shape.Children.Add(rose.Bud);
@@ -445,7 +445,7 @@ namespace Dorlerio.Feedback.RoseGarden
             label.Text = hit.Grade == Grade.SOB ? "+4 petals" : hit.Grade == Grade.OB ? "+1 petal" : "";
             label.Foreground = Kit.Frozen(hit.Grade == Grade.BB
                 ? Color.FromRgb(106, 114, 124) : Color.FromRgb(138, 30, 60));
-            // The label restarts for every hit that is not a count-in, including Poor, which shows
+            // The label restarts for every hit that is not a count-in, including BB, which shows
             // empty text.
             labelAt = double.NaN;
             // Once the vine is complete, hits still update the streak and the label but add no
@@ -459,7 +459,7 @@ namespace Dorlerio.Feedback.RoseGarden
             petalsNow = Math.Min(PetalsPerRose, petalsNow + delta);
             growAt = double.NaN;
             // Reaching the full count triggers the bloom. petalsNow is capped at PetalsPerRose, so
-            // a Great on 18 petals also completes the rose.
+            // an SOB on 18 petals also completes the rose.
             if (petalsNow == PetalsPerRose)
             {
                 // A bloom still animating on an earlier rose is snapped to its end first, because
@@ -536,24 +536,24 @@ namespace Dorlerio.Feedback.RoseGarden
             if (bloomIndex >= 0 && bt >= 0)
             {
                 more = true;
-                var bloomed = roses[bloomIndex];
+                var blooming = roses[bloomIndex];
                 // This is a single pop that decays. At bt/BloomMs = 0.5, sin gives 1 and the decay
                 // term gives 0.5, so b = 0.5 and the scale is 1.175. At the end b is exactly 0 and
                 // the scale is 1.
                 double b = bt < BloomMs ? Math.Sin(bt / BloomMs * Math.PI) * (1 - bt / BloomMs) : 0;
-                bloomed.Size.ScaleX = bloomed.Size.ScaleY = 1 + 0.35 * b;
+                blooming.Size.ScaleX = blooming.Size.ScaleY = 1 + 0.35 * b;
                 if (burstPending)
                 {
                     burstPending = false;
                     if (rewards)
-                        Burst(bloomed.At, 14, now);
+                        Burst(blooming.At, 14, now);
                 }
                 // The bloom finishes unfolding from the partial count it had when it filled, over
                 // the same UnfoldMs as ordinary growth.
                 if (bt < UnfoldMs)
-                    SetPetals(bloomed, bloomFrom + (PetalsPerRose - bloomFrom) * Kit.Smooth(bt / UnfoldMs));
-                else if (bloomed.Shown < PetalsPerRose)
-                    SetPetals(bloomed, PetalsPerRose);
+                    SetPetals(blooming, bloomFrom + (PetalsPerRose - bloomFrom) * Kit.Smooth(bt / UnfoldMs));
+                else if (blooming.Shown < PetalsPerRose)
+                    SetPetals(blooming, PetalsPerRose);
                 // This also releases bloomIndex, so the pulse can act on the active rose again.
                 if (bt >= BloomMs)
                     FinishBloom();
@@ -716,15 +716,15 @@ namespace Dorlerio.Feedback.RoseGarden
         // Streak record: petals fountain up from three points along the ground.
         private void Fountain(double now)
         {
-            double[] roseX = { 371, 751, 1131 };
+            double[] launchX = { 371, 751, 1131 };
             for (int i = 0; i < fountain.Length; i++)
             {
                 var f = fountain[i];
-                int rose = i % 3;
+                int point = i % 3;
                 // The three launch points fire 280 ms apart, left to right, each petal with up to
                 // 90 ms of jitter.
-                f.Start = now + rose * 280 + random.Next(0, 90);
-                f.X = roseX[rose] + random.Next(-20, 20); f.Y = 600;
+                f.Start = now + point * 280 + random.Next(0, 90);
+                f.X = launchX[point] + random.Next(-20, 20); f.Y = 600;
                 f.Vx = (random.NextDouble() - 0.5) * 0.5; f.Vy = -(0.85 + random.NextDouble() * 0.3);
                 f.Spin = random.NextDouble() * 6;
             }
