@@ -5,7 +5,7 @@ public sealed class BaseballModule : IFeedbackModule
     public string Id => "baseball";
     public string Name => "Baseball";
     public int Order => 40;
-    public int ApiVersion => 1;
+    public int ApiVersion => FeedbackApi.Version;
 
     public IFeedbackScene CreateScene()
     {

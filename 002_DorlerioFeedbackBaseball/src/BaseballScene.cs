@@ -31,7 +31,7 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
     /// </summary>
     int run, bestRun, recordRun; // runs end on any out, not on a boost
     int nextBall;
-    FeedbackHit? pendingHit;
+    FeedbackHit pendingHit;
     /// <summary>
     /// Four balls are reused round-robin, so a fifth swing while all four are still flying restarts
     /// the oldest one mid-flight.
@@ -297,7 +297,7 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
         {
             // Home runs land at y = 100, beyond the fence. The sideways offset grows with the
             // error: at an error equal to sobMs it reaches 170 px from the plate.
-            ball.To = new Point(PlateX + direction * FenceY * System.Math.Min(1, distance / System.Math.Max(1, sobMs)), 100);
+            ball.To = new Point(PlateX + direction * 170 * System.Math.Min(1, distance / System.Math.Max(1, sobMs)), 100);
             ball.Apex = 190;
         }
         else if (hit.Grade == Grade.OB)
@@ -431,11 +431,11 @@ internal sealed class BaseballScene : Canvas, IFeedbackScene
 
         // Home runs still in the air are left out of the counter, so the count goes up when the
         // ball lands.
-        var pending2 = 0;
-        foreach (var b in balls) if (b.HomeRun && !b.Landed) pending2++;
-        if (homeRuns - pending2 != shownHomeRuns)
+        var inFlight = 0;
+        foreach (var b in balls) if (b.HomeRun && !b.Landed) inFlight++;
+        if (homeRuns - inFlight != shownHomeRuns)
         {
-            shownHomeRuns = homeRuns - pending2;
+            shownHomeRuns = homeRuns - inFlight;
             counter.Set(shownHomeRuns);
         }
 
