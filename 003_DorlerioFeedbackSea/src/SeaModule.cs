@@ -10,7 +10,7 @@ namespace Dorlerio.Feedback.Sea
         public string Id { get { return "sea"; } }
         public string Name { get { return "Sea Voyage"; } }
         public int Order { get { return 60; } }
-        public int ApiVersion { get { return 1; } }
+        public int ApiVersion { get { return FeedbackApi.Version; } }
 
         /// <summary>
         /// Returns a new SeaScene on every call; no instance is cached or shared between calls.

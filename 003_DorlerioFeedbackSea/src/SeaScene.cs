@@ -177,7 +177,7 @@ namespace Dorlerio.Feedback.Sea {
 			c.Children.Add(e);
 		}
 
-		private static Path P(string data, Brush fill, Color stroke, double thick) {
+		private static Path MakePath(string data, Brush fill, Color stroke, double thick) {
 			return new Path { Data = Geometry.Parse(data), Fill = fill, Stroke = Kit.Frozen(stroke), StrokeThickness = thick };
 		}
 
@@ -188,15 +188,15 @@ namespace Dorlerio.Feedback.Sea {
 			Put(boat, new Ellipse {
 				Width = 96, Height = 18, Fill = Kit.Frozen(Color.FromArgb(80, 0, 16, 48)),
 			}, -48, -8);
-			Put(boat, P("M-2,-228 L-2,-62 L-48,-66 Z",
+			Put(boat, MakePath("M-2,-228 L-2,-62 L-48,-66 Z",
 				Vertical(Color.FromRgb(255, 255, 255), 0, Color.FromRgb(220, 226, 236), 1), Color.FromRgb(154, 164, 182), 1.6), 0, 0);
-			Put(boat, P("M3,-236 L3,-58 C30,-80 60,-110 68,-64 Z",
+			Put(boat, MakePath("M3,-236 L3,-58 C30,-80 60,-110 68,-64 Z",
 				Vertical(Color.FromRgb(255, 255, 255), 0, Color.FromRgb(230, 234, 242), 1), Color.FromRgb(154, 164, 182), 1.6), 0, 0);
 			Put(boat, new Rectangle { Width = 5, Height = 200, Fill = Kit.Frozen(Color.FromRgb(90, 72, 56)) }, -2.5, -244);
-			Put(boat, P("M2,-244 L26,-238 L2,-232 Z", Kit.Frozen(Color.FromRgb(46, 108, 216)), ink, 1), 0, 0);
-			Put(boat, P("M-40,-46 C-40,-14 -24,0 0,0 C24,0 40,-14 40,-46 Z",
+			Put(boat, MakePath("M2,-244 L26,-238 L2,-232 Z", Kit.Frozen(Color.FromRgb(46, 108, 216)), ink, 1), 0, 0);
+			Put(boat, MakePath("M-40,-46 C-40,-14 -24,0 0,0 C24,0 40,-14 40,-46 Z",
 				Vertical(Color.FromRgb(255, 255, 255), 0, Color.FromRgb(200, 208, 220), 1), ink, 2.5), 0, 0);
-			Put(boat, P("M-40,-46 L40,-46 L34,-56 L-34,-56 Z", Kit.Frozen(Color.FromRgb(184, 134, 78)), ink, 2), 0, 0);
+			Put(boat, MakePath("M-40,-46 L40,-46 L34,-56 L-34,-56 Z", Kit.Frozen(Color.FromRgb(184, 134, 78)), ink, 2), 0, 0);
 			Put(boat, new Rectangle {
 				Width = 36, Height = 16, RadiusX = 3, RadiusY = 3,
 				Fill = Kit.Frozen(Color.FromRgb(238, 240, 244)), Stroke = Kit.Frozen(ink), StrokeThickness = 1.5,
@@ -223,17 +223,17 @@ namespace Dorlerio.Feedback.Sea {
 				under.GradientStops.Add(new GradientStop(body, 0.5));
 				under.GradientStops.Add(new GradientStop(Color.FromRgb(156, 192, 228), 1));
 				under.Freeze();
-				Put(upper, P("M-12,-18 L-32,-2 L-28,0 L-11,-8 Z M12,-18 L32,-2 L28,0 L11,-8 Z", Kit.Frozen(body), ink, 1.4), 0, 0);
-				Put(upper, P("M0,-62 C5,-62 7,-56 8,-50 C14,-44 18,-26 18,-6 C18,16 12,36 6,50 C4,55 3,58 3,60 L-3,60 C-3,58 -4,55 -6,50 C-12,36 -18,16 -18,-6 C-18,-26 -14,-44 -8,-50 C-7,-56 -5,-62 0,-62 Z",
+				Put(upper, MakePath("M-12,-18 L-32,-2 L-28,0 L-11,-8 Z M12,-18 L32,-2 L28,0 L11,-8 Z", Kit.Frozen(body), ink, 1.4), 0, 0);
+				Put(upper, MakePath("M0,-62 C5,-62 7,-56 8,-50 C14,-44 18,-26 18,-6 C18,16 12,36 6,50 C4,55 3,58 3,60 L-3,60 C-3,58 -4,55 -6,50 C-12,36 -18,16 -18,-6 C-18,-26 -14,-44 -8,-50 C-7,-56 -5,-62 0,-62 Z",
 					under, ink, 2), 0, 0);
-				Put(upper, P("M-2.6,14 L0,-26 L2.6,14 Z",
+				Put(upper, MakePath("M-2.6,14 L0,-26 L2.6,14 Z",
 					Kit.Frozen(Color.FromRgb(46, 76, 122)), Color.FromArgb(0, 0, 0, 0), 0), 0, 0);
 				dolphinPitch[i] = new ScaleTransform(1, 1);
 				upper.RenderTransform = dolphinPitch[i];
 				d.Children.Add(upper);
 				flukeMove[i] = new TranslateTransform(0, 60);
 				flukeFlip[i] = new ScaleTransform(1, 1);
-				var fluke = P("M0,-4 C-8,2 -24,2 -36,10 C-22,12 -10,10 0,4 C10,10 22,12 36,10 C24,2 8,2 0,-4 Z",
+				var fluke = MakePath("M0,-4 C-8,2 -24,2 -36,10 C-22,12 -10,10 0,4 C10,10 22,12 36,10 C24,2 8,2 0,-4 Z",
 					Kit.Frozen(body), ink, 1.6);
 				fluke.RenderTransform = new TransformGroup { Children = { flukeFlip[i], flukeMove[i] } };
 				d.Children.Add(fluke);
@@ -292,7 +292,7 @@ namespace Dorlerio.Feedback.Sea {
 
 		private static double PositionFor(double errorMs) {
 			double e = Math.Min(Math.Abs(errorMs), Range) / Range;
-			// A late hit has positive error and moves the boat left; an early hit moves it right.
+			// An early hit has positive error and moves the boat left; a late hit moves it right.
 			// Zero error keeps it centered, and errors of 300 ms or more pin it at the 380 limit.
 			return Center - Math.Sign(errorMs) * Math.Pow(e, 0.7) * Reach;
 		}
@@ -456,8 +456,8 @@ namespace Dorlerio.Feedback.Sea {
 				dolphins[i].Opacity = Kit.Smooth(dolphinHeight / 28);
 				double size = baseSize[i] * dolphinDepth;
 				dolphinScale[i].ScaleX = dolphinScale[i].ScaleY = size;
-				double dolphinP = t * dolphinLeaps;
-				double dolphinPeriod = dolphinP - Math.Floor(dolphinP);
+				double repeat = t * dolphinLeaps;
+				double dolphinPeriod = repeat - Math.Floor(repeat);
 				double pitch = 60 * Math.Cos(Math.Min(1, dolphinPeriod / 0.8) * Math.PI);
 				// A pitch of ±60 degrees plus a 25-degree bias is turned into a vertical squash.
 				// When the sine goes negative, the body is mirrored and the fluke is flipped to
@@ -487,9 +487,9 @@ namespace Dorlerio.Feedback.Sea {
 				if (gullX[i] < 300) gullX[i] = W + 40;
 				var group = (TransformGroup)gulls[i].RenderTransform;
 				((ScaleTransform)group.Children[0]).ScaleY = 0.5 + 0.5 * Math.Abs(Math.Sin(now / 260 + i));
-				var o = (TranslateTransform)group.Children[1];
-				o.X = gullX[i];
-				o.Y = gullY[i] + Math.Sin(now / 900 + i) * 8;
+				var gullMove = (TranslateTransform)group.Children[1];
+				gullMove.X = gullX[i];
+				gullMove.Y = gullY[i] + Math.Sin(now / 900 + i) * 8;
 			}
 			double pu = (now - pillAt) / PillMs;
 			// The pill stays fully visible for the first 70% of PillMs, then fades out linearly
