@@ -45,17 +45,17 @@ namespace Dorlerio.Feedback.Tree {
 			Width = W; Height = H; ClipToBounds = true; Kit.SetFocusX(this,735);
 			Background = new LinearGradientBrush { StartPoint = new Point(0,0), EndPoint = new Point(0,1), GradientStops = { skyTop, skyBottom } };
 			// Static scenery shares one bitmap-cached canvas so it is not re-rendered each frame.
-			var clouds = new Canvas { CacheMode = new BitmapCache(), IsHitTestVisible = false };
-			Cloud(clouds,200,50,0.7); Cloud(clouds,1120,90,0.55); Cloud(clouds,470,120,0.45);
+			var scenery = new Canvas { CacheMode = new BitmapCache(), IsHitTestVisible = false };
+			Cloud(scenery,200,50,0.7); Cloud(scenery,1120,90,0.55); Cloud(scenery,470,120,0.45);
 			var hill = new Path { Data = Geometry.Parse("M0,470 C300,400 600,380 760,390 C960,402 1200,440 1422,430 L1422,590 L0,590 Z"), Fill = new LinearGradientBrush(Color.FromRgb(159,216,122),Color.FromRgb(111,184,90),90) };
-			Put(clouds,hill,0,0);
+			Put(scenery,hill,0,0);
 			var trunk = new Path { Data = Geometry.Parse("M690,470 C700,400 690,330 660,280 L690,270 C720,320 735,350 745,330 C760,300 790,270 830,250 L842,268 C800,295 780,330 770,380 C765,420 772,450 780,470 Z"), Fill = Kit.Frozen(Color.FromRgb(138,90,52)), Stroke = Kit.Frozen(Color.FromRgb(94,58,30)), StrokeThickness = 3 };
-			Put(clouds,trunk,0,0);
+			Put(scenery,trunk,0,0);
 			var puffs = new[] { new Point(640,200), new Point(TreeX,150), new Point(840,190), new Point(590,260), new Point(890,260), new Point(700,250), new Point(800,260) };
 			foreach (var p in puffs) {
-				Put(clouds,new Ellipse { Width=170, Height=140, Fill=new RadialGradientBrush(Color.FromRgb(140,216,106),Color.FromRgb(78,164,72)) { GradientOrigin=new Point(0.35,0.3) } },p.X-85,p.Y-70);
+				Put(scenery,new Ellipse { Width=170, Height=140, Fill=new RadialGradientBrush(Color.FromRgb(140,216,106),Color.FromRgb(78,164,72)) { GradientOrigin=new Point(0.35,0.3) } },p.X-85,p.Y-70);
 			}
-			Children.Add(clouds);
+			Children.Add(scenery);
 			for (int i=0;i<Blossoms;i++) {
 				// The square root of the random radius spreads blossoms evenly over each
 				// elliptical puff (72 × 56) instead of bunching them at the centre. Blossoms cycle
@@ -98,7 +98,7 @@ namespace Dorlerio.Feedback.Tree {
 		public void Begin(FeedbackTask task) { counter.Set(0); counter.SetGauge(task.BoostEvery); open=grown=sobCount=streak=btb=lastRecordBtb=bloomPending=0; for(int i=0;i<Blossoms;i++){bloomAt[i]=double.NegativeInfinity; blossomSize[i].ScaleX=blossomSize[i].ScaleY=0;} for(int i=0;i<Fruits;i++){fruitAt[i]=double.NegativeInfinity;fruitSize[i].ScaleX=fruitSize[i].ScaleY=0;fruitFall[i].Y=0;} fallAt=flyAt=double.NegativeInfinity;boostPending=false;banner.Clear();Progress(0); }
 		public void Pulse(double atMs) {}
 		/// <summary>
-		/// Count-in hits are ignored. A Sob hit extends the streak and queues two blossoms, a Great
+		/// Count-in hits are ignored. An SOB hit extends the streak and queues two blossoms, an OB
 		/// hit queues one but breaks the streak, and any other grade just breaks it.
 		/// </summary>
 		public void Hit(FeedbackHit hit) { if (hit.CountIn) return; if (hit.Grade == Grade.SOB) { sobCount++; streak++; if (streak>btb) btb=streak; bloomPending+=2; } else { streak=0; if (hit.Grade==Grade.OB) bloomPending++; } }
@@ -150,7 +150,7 @@ namespace Dorlerio.Feedback.Tree {
 			// crosses within 72% of the flight. Even indices fly rightward, odd indices fly
 			// leftward and are mirrored by flyerFace. Pair k crosses a span of ±(470 + 40k) around
 			// TreeX. The far wing beats 0.35 rad behind the near one.
-			for(int i=0;i<Flyers;i++){double p=(ft-i/2*.1-i%2*.04)/.72;if(ft<0||ft>1||p<0||p>1){if(flyers[i].Opacity!=0)flyers[i].Opacity=0;continue;}flyers[i].Opacity=p<.12?p/.12:p<.88?1:(1-p)/.12;int d=i%2==0?1:-1;double y=470+i/2*40,ph=now/55+i*1.7;var tt=(TranslateTransform)((TransformGroup)flyers[i].RenderTransform).Children[1];tt.X=TreeX+d*y*(2*p-1)+Math.Sin(p*9+i)*14;tt.Y=150+i/2*55+Math.Sin(p*Math.PI*2.4+i)*45-7*Math.Sin(ph);flyerFace[i].ScaleX=d;wings[i].ScaleY=.22+.78*Math.Cos(ph);farWings[i].ScaleY=.22+.78*Math.Cos(ph-.35);}
+			for(int i=0;i<Flyers;i++){double p=(ft-i/2*.1-i%2*.04)/.72;if(ft<0||ft>1||p<0||p>1){if(flyers[i].Opacity!=0)flyers[i].Opacity=0;continue;}flyers[i].Opacity=p<.12?p/.12:p<.88?1:(1-p)/.12;int d=i%2==0?1:-1;double span=470+i/2*40,ph=now/55+i*1.7;var tt=(TranslateTransform)((TransformGroup)flyers[i].RenderTransform).Children[1];tt.X=TreeX+d*span*(2*p-1)+Math.Sin(p*9+i)*14;tt.Y=150+i/2*55+Math.Sin(p*Math.PI*2.4+i)*45-7*Math.Sin(ph);flyerFace[i].ScaleX=d;wings[i].ScaleY=.22+.78*Math.Cos(ph);farWings[i].ScaleY=.22+.78*Math.Cos(ph-.35);}
 			banner.Animate(now);return true;
 		}
 	}

@@ -11,11 +11,11 @@ namespace Dorlerio.Feedback.Tree
         public string Id => "tree";
         public string Name => "Blossom Tree";
         public int Order => 63;
-        public int ApiVersion => 1;
+        public int ApiVersion => FeedbackApi.Version;
 
         /// <summary>
         /// Builds a new scene on every call; instances are never shared between requests.
         /// </summary>
-        public Dorlerio.Feedback.IFeedbackScene CreateScene() => new TreeScene();
+        public IFeedbackScene CreateScene() => new TreeScene();
     }
 }
