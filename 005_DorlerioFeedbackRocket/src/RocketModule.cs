@@ -9,8 +9,8 @@ using Dorlerio.Feedback;
 
 namespace Dorlerio.Feedback.Rocket
 {
-    /// <summary>Space scene: a small rocket rides a corridor sized by the sober window and drifts
-    /// off centre by each hit's timing error. Sober hits speed it up and other grades slow it.
+    /// <summary>Space scene: a small rocket rides a corridor sized by the SOB window and drifts
+    /// off centre by each hit's timing error. SOB hits speed it up and other grades slow it.
     /// A Boost surges it, and a Boost on a new best streak warps it. Planets pass as the run
     /// progresses.
     /// </summary>
@@ -19,7 +19,7 @@ namespace Dorlerio.Feedback.Rocket
         public string Id { get { return "rocket"; } }
         public string Name { get { return "Space Rocket"; } }
         public int Order { get { return 61; } }
-        public int ApiVersion { get { return 1; } }
+        public int ApiVersion { get { return FeedbackApi.Version; } }
         public IFeedbackScene CreateScene() { return new RocketScene(); }
     }
 
@@ -72,7 +72,7 @@ namespace Dorlerio.Feedback.Rocket
             {
                 sobCount++; streak++;
                 if (streak > btb) btb = streak;
-                // Speed stays within 0.6..3.4. A sober hit adds 0.18, a miss takes 0.45 and any
+                // Speed stays within 0.6..3.4. An SOB hit adds 0.18, a BB hit takes 0.45 and any
                 // other grade takes 0.15.
                 targetSpeed = Math.Min(3.4, targetSpeed + 0.18);
             }
@@ -102,7 +102,7 @@ namespace Dorlerio.Feedback.Rocket
 
             // Hit only records the latest hit, and the visual update happens here once per frame.
             // If several hits arrive between frames, only the last one moves the rocket and sets
-            // the pill, while the counter still shows every sober hit.
+            // the pill, while the counter still shows every SOB hit.
             if (hitPending && lastHit != null)
             {
                 hitPending = false;
@@ -140,10 +140,10 @@ namespace Dorlerio.Feedback.Rocket
             }
 
             // Ease toward the last hit's position and the target speed.
-            double ease = (targetX - rocketX);
+            double gap = targetX - rocketX;
             // Moves a dt/240 share of the remaining gap. At 16 ms frames that is about 6.7%, and a
             // full 100 ms step covers about 42%.
-            rocketX += ease * Math.Min(1, dt / 240.0);
+            rocketX += gap * Math.Min(1, dt / 240.0);
             speed += (targetSpeed - speed) * Math.Min(1, dt / 700.0);
 
             phase += (dt / 1000.0) * Math.PI * 2 * 1.6;
@@ -158,7 +158,7 @@ namespace Dorlerio.Feedback.Rocket
             rocketMove.Y = Math.Sin(phase) * 3;
             // Tilt follows the remaining horizontal gap, clamped to ±18°. A gap of 225 px or more
             // reaches the limit.
-            rocketTilt.Angle = Math.Max(-18, Math.Min(18, ease * 0.08));
+            rocketTilt.Angle = Math.Max(-18, Math.Min(18, gap * 0.08));
             flameScale.ScaleY = 0.7 + 0.18 * speed + 1.0 * surgeE + 2.4 * warpE + 0.08 * Math.Sin(phase * 3);
             flameScale.ScaleX = 0.9 + 0.1 * Math.Sin(phase * 2.3) + 0.35 * surgeE + 0.8 * warpE;
 
@@ -222,7 +222,7 @@ namespace Dorlerio.Feedback.Rocket
         private static double PositionFor(double errorMs)
         {
             double f = Math.Min(Math.Abs(errorMs), Range) / Range;
-            // Positive (late) errors move left of Center and negative ones move right. For
+            // Positive (early) errors move left of Center and negative ones move right. For
             // example, +60 ms gives f = 0.2, 0.2^0.7 ≈ 0.324 and about 123 px, so x ≈ 588. Errors
             // beyond ±300 ms clamp to x = 331 or 1091, and an error of 0 stays at Center.
             return Center - Math.Sign(errorMs) * Math.Pow(f, 0.7) * Reach;
@@ -391,12 +391,12 @@ namespace Dorlerio.Feedback.Rocket
                     case 2:                                     // banded red planet
                         Ellipse globe = Ball(250, Color.FromRgb(255, 200, 156), Color.FromRgb(184, 74, 58));
                         Put(c, globe, -10, -10);
-                        for (int t = 0; t < 4; t++)             // dark bands clipped to the disc
+                        for (int band = 0; band < 4; band++)       // dark bands clipped to the disc
                         {
                             Put(c, new Rectangle { Width = 250, Height = 14,
                                 Fill = Kit.Frozen(Color.FromArgb(72, 140, 46, 34)),
-                                Clip = new EllipseGeometry(new Point(125, 125 - (60 + t * 40) + 10), 125, 125),
-                                RenderTransform = new RotateTransform(-8, 125, 7) }, -10, 50 + t * 40);
+                                Clip = new EllipseGeometry(new Point(125, 125 - (60 + band * 40) + 10), 125, 125),
+                                RenderTransform = new RotateTransform(-8, 125, 7) }, -10, 50 + band * 40);
                         }
                         break;
                     default:                                    // green planet, moons and ring
@@ -426,7 +426,7 @@ namespace Dorlerio.Feedback.Rocket
         {
             Canvas.SetLeft(e, x); Canvas.SetTop(e, y); c.Children.Add(e);
         }
-        private static Path P(string data, Brush fill, Color stroke, double thick)
+        private static Path MakePath(string data, Brush fill, Color stroke, double thick)
         {
             return new Path { Data = Geometry.Parse(data), Fill = fill,
                 Stroke = Kit.Frozen(stroke), StrokeThickness = thick };
@@ -455,7 +455,7 @@ namespace Dorlerio.Feedback.Rocket
         private void BuildRocket()
         {
             Color trim = Color.FromRgb(58, 69, 94);
-            Path flame = P("M-26,162 C-20,215 0,250 0,272 C0,250 20,215 26,162 Z",
+            Path flame = MakePath("M-26,162 C-20,215 0,250 0,272 C0,250 20,215 26,162 Z",
                 new LinearGradientBrush(Color.FromRgb(255, 242, 154), Color.FromRgb(255, 106, 31), 90),
                 Color.FromArgb(0, 0, 0, 0), 0);
             flame.Effect = new BlurEffect { Radius = 3 };
@@ -463,14 +463,14 @@ namespace Dorlerio.Feedback.Rocket
                 CacheMode = new BitmapCache(2), IsHitTestVisible = false };
             flameLayer.Children.Add(flame);
             Put(rocket, flameLayer, 0, 0);
-            Put(rocket, P("M0,-20 C-30,30 -40,90 -42,160 L42,160 C40,90 30,30 0,-20 Z",
+            Put(rocket, MakePath("M0,-20 C-30,30 -40,90 -42,160 L42,160 C40,90 30,30 0,-20 Z",
                 new LinearGradientBrush(Colors.White, Color.FromRgb(201, 210, 226), 0), trim, 3), 0, 0);
-            Put(rocket, P("M0,-20 C-14,0 -22,20 -26,40 L26,40 C22,20 14,0 0,-20 Z",
+            Put(rocket, MakePath("M0,-20 C-14,0 -22,20 -26,40 L26,40 C22,20 14,0 0,-20 Z",
                 Kit.Frozen(Color.FromRgb(229, 57, 53)), trim, 3), 0, 0);
             Put(rocket, new Ellipse { Width = 36, Height = 36,
                 Fill = new RadialGradientBrush(Color.FromRgb(191, 235, 255), Color.FromRgb(62, 142, 216)),
                 Stroke = Kit.Frozen(trim), StrokeThickness = 4 }, -18, 58);
-            Put(rocket, P("M-42,110 L-76,170 L-42,160 Z M42,110 L76,170 L42,160 Z",
+            Put(rocket, MakePath("M-42,110 L-76,170 L-42,160 Z M42,110 L76,170 L42,160 Z",
                 Kit.Frozen(Color.FromRgb(229, 57, 53)), trim, 3), 0, 0);
 
             rocket.RenderTransform = new TransformGroup
@@ -531,7 +531,7 @@ namespace Dorlerio.Feedback.Rocket
             Put(moon, new Ellipse { Width = 9, Height = 8,
                 Fill = Kit.Frozen(Color.FromArgb(80, 85, 94, 117)) }, 42, 40);
             moon.RenderTransform = moonMove;
-            Put(this, moon, Reach, -160);
+            Put(this, moon, 380, -160);
 
             Children.Add(streaks);
 
