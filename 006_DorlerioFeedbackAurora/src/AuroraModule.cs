@@ -21,7 +21,7 @@ namespace Dorlerio.Feedback.Aurora
         public string Id { get { return "aurora"; } }
         public string Name { get { return "Aurora Sky"; } }
         public int Order { get { return 62; } }
-        public int ApiVersion { get { return 1; } }
+        public int ApiVersion { get { return FeedbackApi.Version; } }
 
         public IFeedbackScene CreateScene()
         {
@@ -66,7 +66,7 @@ namespace Dorlerio.Feedback.Aurora
 
         static readonly Brush StarGlow = Glow();
 
-        int shape, place;
+        int shapeIndex, placeIndex;
         int lit, sobCount, streak, btb, lastRecordBtb;
 
         double time;
@@ -126,7 +126,7 @@ namespace Dorlerio.Feedback.Aurora
             }
             Children.Add(backdrop);
 
-            var col = new[]
+            var curtainColors = new[]
             {
                 Color.FromRgb(0x4C, 0xF2, 0xA8), Color.FromRgb(0x5C, 0xD6, 0xFF),
                 Color.FromRgb(0xB0, 0x8C, 0xFF), Color.FromRgb(0xFF, 0x7E, 0xC8),
@@ -140,7 +140,7 @@ namespace Dorlerio.Feedback.Aurora
                 for (double x = -200; x <= W + 300; x += 150)
                     d.Append(string.Format(Ci, " Q{0},{1} {2},{3}", x + 75, y - 40 + (i % 2) * 60, x + 150, y + 20));
                 d.Append(string.Format(Ci, " L{0},{1} L-200,{1} Z", W + 300, y + 230));
-                var c = col[i];
+                var c = curtainColors[i];
                 var fill = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
                 fill.GradientStops.Add(new GradientStop(Color.FromArgb(0, c.R, c.G, c.B), 0));
                 fill.GradientStops.Add(new GradientStop(Color.FromArgb(144, c.R, c.G, c.B), .35));
@@ -243,8 +243,8 @@ namespace Dorlerio.Feedback.Aurora
             constellation.Children.Clear();
             // The three shapes and four places advance separately, so shape and place pairings
             // repeat only after 12 charts.
-            var shape = Shapes[this.shape++ % Shapes.Length];
-            var place = Places[this.place++ % Places.Length];
+            var shape = Shapes[shapeIndex++ % Shapes.Length];
+            var place = Places[placeIndex++ % Places.Length];
             stars = new Ellipse[shape.Length];
             lines = new Line[shape.Length];
             litAt = new double[shape.Length];
@@ -314,7 +314,7 @@ namespace Dorlerio.Feedback.Aurora
             // A new task clears counts, records and the shape/place cycle, so every task starts
             // with the first chart.
             sobCount = streak = btb = lastRecordBtb = 0;
-            shape = place = 0;
+            shapeIndex = placeIndex = 0;
             flareAt = grandAt = doneAt = double.NegativeInfinity;
             for (int i = 0; i < Meteors; i++)
             {
@@ -335,7 +335,7 @@ namespace Dorlerio.Feedback.Aurora
             if (hit.CountIn) return;
             if (hit.Grade == Grade.SOB)
             {
-                // Only Sob grades count and extend the streak. Any other grade resets the streak
+                // Only SOB hits count and extend the streak. Any other grade resets the streak
                 // but keeps the total.
                 sobCount++; streak++;
                 if (streak > btb) btb = streak;
