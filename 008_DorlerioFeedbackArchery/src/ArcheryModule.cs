@@ -13,7 +13,7 @@ namespace Dorlerio.Feedback.Archery
         public string Id { get { return "archery"; } }
         public string Name { get { return "Archery"; } }
         public int Order { get { return 50; } }
-        public int ApiVersion { get { return 1; } }
+        public int ApiVersion { get { return FeedbackApi.Version; } }
 
         /// <summary>
         /// Returns a new ArcheryScene on every call, so each opening gets fresh scene state.

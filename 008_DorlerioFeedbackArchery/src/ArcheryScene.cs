@@ -13,9 +13,9 @@ namespace Dorlerio.Feedback.Archery
     // gather on the target as point marks; at ten it is swapped for a fresh one.
     internal sealed class ArcheryScene : Canvas, IFeedbackScene
     {
-        private static readonly System.Windows.Media.Color Gold = System.Windows.Media.Color.FromRgb(0xF7, 0xC9, 0x3A);
-        private static readonly System.Windows.Media.Color Red = System.Windows.Media.Color.FromRgb(0xE2, 0x3B, 0x34);
-        private static readonly System.Windows.Media.Color Blue = System.Windows.Media.Color.FromRgb(0x2B, 0x8C, 0xD6);
+        private static readonly Color Gold = Color.FromRgb(0xF7, 0xC9, 0x3A);
+        private static readonly Color Red = Color.FromRgb(0xE2, 0x3B, 0x34);
+        private static readonly Color Blue = Color.FromRgb(0x2B, 0x8C, 0xD6);
 
         private const double W = 1422, H = 590;
         private const double Cx = 751, Cy = 238, R = 172;
@@ -39,8 +39,8 @@ namespace Dorlerio.Feedback.Archery
         private readonly Canvas flying;
         private readonly TranslateTransform flyingMove = new TranslateTransform();
         private readonly ScaleTransform flyingSize = new ScaleTransform(1, 1);
-        private readonly Path streak = new Path { Opacity = 0, IsHitTestVisible = false };
-        private readonly LinearGradientBrush streakFill = new LinearGradientBrush { MappingMode = BrushMappingMode.Absolute };
+        private readonly Path trail = new Path { Opacity = 0, IsHitTestVisible = false };
+        private readonly LinearGradientBrush trailFill = new LinearGradientBrush { MappingMode = BrushMappingMode.Absolute };
         private readonly Ellipse beatRing = new Ellipse { Width = 68.8, Height = 68.8, StrokeThickness = 4, Opacity = 0, IsHitTestVisible = false };
         /// <summary>
         /// The pivot is half of the 68.8 width, so the pulse grows from the ring's own centre.
@@ -121,17 +121,17 @@ namespace Dorlerio.Feedback.Archery
                 ripple.Ring = new Ellipse
                 {
                     Width = 40, Height = 40, StrokeThickness = 3,
-                    Stroke = Kit.Frozen(System.Windows.Media.Colors.White),
+                    Stroke = Kit.Frozen(Colors.White),
                     Opacity = 0, RenderTransform = ripple.Size, IsHitTestVisible = false
                 };
                 Children.Add(ripple.Ring);
                 ripples[i] = ripple;
             }
 
-            streakFill.GradientStops.Add(new GradientStop(Color.FromArgb(0xE0, 0xFF, 0xFF, 0xF4), 0));
-            streakFill.GradientStops.Add(new GradientStop(Color.FromArgb(0x00, 0xFF, 0xF0, 0xD0), 1));
-            streak.Fill = streakFill;
-            Children.Add(streak);
+            trailFill.GradientStops.Add(new GradientStop(Color.FromArgb(0xE0, 0xFF, 0xFF, 0xF4), 0));
+            trailFill.GradientStops.Add(new GradientStop(Color.FromArgb(0x00, 0xFF, 0xF0, 0xD0), 1));
+            trail.Fill = trailFill;
+            Children.Add(trail);
 
             // There is one shared flying arrow, separate from the ten arrows on the board. It sits
             // above the board, so it is drawn over embedded arrows.
@@ -165,7 +165,7 @@ namespace Dorlerio.Feedback.Archery
                 spark.Shape = new Path
                 {
                     Data = Kit.Star(7),
-                    Fill = new System.Windows.Media.SolidColorBrush(Gold),
+                    Fill = new SolidColorBrush(Gold),
                     Opacity = 0, RenderTransform = spark.Move, IsHitTestVisible = false
                 };
                 Children.Add(spark.Shape);
@@ -175,7 +175,7 @@ namespace Dorlerio.Feedback.Archery
             Color[] palette =
             {
                 Gold,
-                System.Windows.Media.Colors.White,
+                Colors.White,
                 Color.FromRgb(0xFF, 0xE0, 0x7A),
                 Color.FromRgb(0xFF, 0xC4, 0xE6)
             };
@@ -241,7 +241,7 @@ namespace Dorlerio.Feedback.Archery
             LinearGradientBrush grass = new LinearGradientBrush(
                 Color.FromRgb(0xB6, 0xC2, 0x5E), Color.FromRgb(0x5E, 0x93, 0x4A), 90);
             grass.Freeze();
-            Add(new System.Windows.Shapes.Rectangle { Width = W, Height = H - Horizon, Fill = grass }, 0, Horizon);
+            Add(new Rectangle { Width = W, Height = H - Horizon, Fill = grass }, 0, Horizon);
 
             foreach (int side in new int[] { -1, 1 })
             {
@@ -254,7 +254,7 @@ namespace Dorlerio.Feedback.Archery
 
             Path horizon = new Path
             {
-                Data = System.Windows.Media.Geometry.Parse("M330,26 Q760,110 1190,26"),
+                Data = Geometry.Parse("M330,26 Q760,110 1190,26"),
                 Stroke = Kit.Frozen(Color.FromArgb(0xB0, 0xFF, 0xF4, 0xE0)), StrokeThickness = 2
             };
             Children.Add(horizon);
@@ -268,7 +268,7 @@ namespace Dorlerio.Feedback.Archery
                 RotateTransform turn = new RotateTransform();
                 Path pennant = new Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse("M-11,0 L11,0 L0,30 Z"),
+                    Data = Geometry.Parse("M-11,0 L11,0 L0,30 Z"),
                     Fill = Kit.Frozen(colours[i % colours.Length]),
                     RenderTransform = new TransformGroup { Children = { turn, new TranslateTransform(px, py) } }
                 };
@@ -335,7 +335,7 @@ namespace Dorlerio.Feedback.Archery
             {
                 Width = 364.64, Height = 364.64,
                 Stroke = Kit.Frozen(Color.FromArgb(0x60, 0x9C, 0x76, 0x34)), StrokeThickness = 2,
-                StrokeDashArray = new System.Windows.Media.DoubleCollection { 3, 5 }
+                StrokeDashArray = new DoubleCollection { 3, 5 }
             };
             Canvas.SetLeft(cut, Cx - 182.32);
             Canvas.SetTop(cut, Cy - 182.32);
@@ -352,7 +352,7 @@ namespace Dorlerio.Feedback.Archery
 
             board.Children.Add(new Path
             {
-                Data = System.Windows.Media.Geometry.Parse("M-5,0 L5,0 M0,-5 L0,5"),
+                Data = Geometry.Parse("M-5,0 L5,0 M0,-5 L0,5"),
                 Stroke = Kit.Frozen(Color.FromArgb(0x90, 0x55, 0x40, 0x00)), StrokeThickness = 1.5,
                 RenderTransform = new TranslateTransform(Cx, Cy)
             });
@@ -376,8 +376,8 @@ namespace Dorlerio.Feedback.Archery
             arrow.Children.Add(new Ellipse { Width = 7, Height = 4, Fill = Kit.Frozen(Color.FromArgb(0x90, 0x10, 0x10, 0x10)), RenderTransform = new TranslateTransform(-3.5, -2) });
             arrow.Children.Add(new Line { X1 = 0, Y1 = 0, X2 = 30, Y2 = 44, Stroke = Kit.Frozen(Color.FromRgb(0x2E, 0x33, 0x38)), StrokeThickness = 4, StrokeStartLineCap = PenLineCap.Round });
             arrow.Children.Add(new Line { X1 = 1, Y1 = 1, X2 = 29, Y2 = 42, Stroke = Kit.Frozen(Color.FromArgb(0x80, 0xD8, 0xE2, 0xE8)), StrokeThickness = 1 });
-            arrow.Children.Add(new Path { Data = System.Windows.Media.Geometry.Parse("M22,32 L14,46 L30,44 Z"), Fill = Kit.Frozen(Color.FromRgb(0xF0, 0x8A, 0x2E)) });
-            arrow.Children.Add(new Path { Data = System.Windows.Media.Geometry.Parse("M22,32 L36,30 L30,44 Z"), Fill = Kit.Frozen(Color.FromRgb(0xF6, 0xF6, 0xF2)) });
+            arrow.Children.Add(new Path { Data = Geometry.Parse("M22,32 L14,46 L30,44 Z"), Fill = Kit.Frozen(Color.FromRgb(0xF0, 0x8A, 0x2E)) });
+            arrow.Children.Add(new Path { Data = Geometry.Parse("M22,32 L36,30 L30,44 Z"), Fill = Kit.Frozen(Color.FromRgb(0xF6, 0xF6, 0xF2)) });
             arrow.Children.Add(new Ellipse { Width = 7, Height = 7, Fill = Kit.Frozen(Blue), RenderTransform = new TranslateTransform(27, 41) });
             return arrow;
         }
@@ -395,7 +395,7 @@ namespace Dorlerio.Feedback.Archery
 
         /// <summary>
         /// Returns where v sits between from and to, clamped to 0..1. An empty or inverted span
-        /// returns 1, so a SobMs of 5 or less puts every perfect hit past 5 ms at the band's outer
+        /// returns 1, so a SobMs of 5 or less puts every SOB hit past 5 ms at the band's outer
         /// edge instead of dividing by zero.
         /// </summary>
         private static double Fraction(double v, double from, double to)
@@ -405,8 +405,8 @@ namespace Dorlerio.Feedback.Archery
 
         /// <summary>
         /// Maps a hit to a signed distance from the centre in target radii. Each grade owns a band:
-        /// perfect up to 0.195, good 0.205 to 0.595, then 0.605 upward, so a worse grade always
-        /// lands further out. For example, a good hit 75 ms off gives 0.405 + 0.190 × 0.5 = 0.5,
+        /// SOB up to 0.195, OB 0.205 to 0.595, then 0.605 upward, so a worse grade always
+        /// lands further out. For example, an OB hit 75 ms off gives 0.405 + 0.190 × 0.5 = 0.5,
         /// which is 86 px from the centre.
         /// </summary>
         private static double Radius(FeedbackHit hit)
@@ -446,7 +446,7 @@ namespace Dorlerio.Feedback.Archery
             if (score == 10) return Gold;
             if (score == 9) return Color.FromRgb(0xFF, 0x6B, 0x5E);
             if (score == 8) return Color.FromRgb(0x6F, 0xC3, 0xFF);
-            return score < 5 ? Color.FromRgb(0xC8, 0xC8, 0xC8) : System.Windows.Media.Colors.White;
+            return score < 5 ? Color.FromRgb(0xC8, 0xC8, 0xC8) : Colors.White;
         }
 
         public bool Rewards { set { rewards = value; counter.Rewards = value; } }
@@ -462,7 +462,7 @@ namespace Dorlerio.Feedback.Archery
             tens = 0;
             foreach (Arrow arrow in arrows) arrow.Shape.Visibility = Visibility.Hidden;
             flying.Visibility = Visibility.Hidden;
-            streak.Opacity = 0;
+            trail.Opacity = 0;
             flyingActive = false;
             pendingShot = null;
             flyAt = landedAt = fullAt = swapAt = pulseAt = double.NegativeInfinity;
@@ -480,11 +480,11 @@ namespace Dorlerio.Feedback.Archery
 
         public void Pulse(double atMs) { pulseAt = atMs; }
 
-        // A perfect hit extends the run; any other counted hit ends it.
+        // An SOB hit extends the run; any other counted hit ends it.
         public void Hit(FeedbackHit hit)
         {
             queue.Add(hit);
-            // Count-in hits are drawn but never touch the perfect run.
+            // Count-in hits are drawn but never touch the SOB run.
             if (hit.CountIn) return;
             if (hit.Grade == Grade.SOB)
             {
@@ -540,7 +540,7 @@ namespace Dorlerio.Feedback.Archery
             onTarget++;
             // Only scoring hits that hit the perfect ring raise the counter. Count-in arrows still
             // take a slot on the target.
-            if (!hit.CountIn && Score(hit) == ArrowsPerTarget) { tens++; counter.Set(tens); }
+            if (!hit.CountIn && Score(hit) == 10) { tens++; counter.Set(tens); }
         }
 
         private void Shoot(FeedbackHit hit, double now)
@@ -576,7 +576,7 @@ namespace Dorlerio.Feedback.Archery
         {
             flyingActive = false;
             flying.Visibility = Visibility.Hidden;
-            streak.Opacity = 0;
+            trail.Opacity = 0;
             FeedbackHit hit = pendingShot;
             if (hit == null) return;
             pendingShot = null;
@@ -601,7 +601,7 @@ namespace Dorlerio.Feedback.Archery
             ripple.Ring.Stroke = Kit.Frozen(ScoreColor(score));
             ripple.Start = now;
 
-            if (!hit.CountIn && score == ArrowsPerTarget && rewards) Burst(flyTo, 8, now);
+            if (!hit.CountIn && score == 10 && rewards) Burst(flyTo, 8, now);
         }
 
         private void Burst(Point at, int count, double now)
@@ -622,19 +622,19 @@ namespace Dorlerio.Feedback.Archery
                 // The small upward bias, plus the 0.00022 × age² pull in Animate, makes sparks
                 // rise slightly and then fall.
                 spark.Vy = Math.Sin(angle) * speed - 0.08;
-                ((System.Windows.Media.SolidColorBrush)spark.Shape.Fill).Color = random.Next(3) == 0 ? System.Windows.Media.Colors.White : Gold;
+                ((SolidColorBrush)spark.Shape.Fill).Color = random.Next(3) == 0 ? Colors.White : Gold;
                 started++;
             }
         }
 
-        private void Streak(double t)
+        private void Trail(double t)
         {
             const int steps = 12;
             const double ahead = 0.45;
             // The trail covers at most 0.45 of the flight behind the tip. It shortens near launch
             // and is hidden when shorter than 0.02, where its direction would be unreliable.
             double fromT = Math.Max(0, t - ahead);
-            if (t - fromT < 0.02) { streak.Opacity = 0; return; }
+            if (t - fromT < 0.02) { trail.Opacity = 0; return; }
             Point[] top = new Point[steps + 1];
             Point[] bottom = new Point[steps + 1];
             for (int i = 0; i <= steps; i++)
@@ -659,12 +659,12 @@ namespace Dorlerio.Feedback.Archery
             }
             // Each frame builds a new geometry. Freezing it lets WPF skip change tracking on it.
             geometry.Freeze();
-            streak.Data = geometry;
+            trail.Data = geometry;
             // The gradient runs from the tip to the tail in canvas coordinates, which is why the
             // brush uses Absolute mapping. It fades to transparent behind the arrow.
-            streakFill.StartPoint = FlightAt(t);
-            streakFill.EndPoint = FlightAt(fromT);
-            streak.Opacity = 1;
+            trailFill.StartPoint = FlightAt(t);
+            trailFill.EndPoint = FlightAt(fromT);
+            trail.Opacity = 1;
         }
 
         public bool Animate(double now, bool expectBeats)
@@ -696,7 +696,7 @@ namespace Dorlerio.Feedback.Archery
                 // The arrow shrinks from 3× to 1× along the flight, so it seems to travel away
                 // from the viewer.
                 flyingSize.ScaleX = flyingSize.ScaleY = 3 - 2 * e;
-                Streak(e);
+                Trail(e);
                 // Landing uses the raw time, not the eased value, so the flight lasts exactly
                 // FlightMs.
                 if (t >= 1) Land(now);
