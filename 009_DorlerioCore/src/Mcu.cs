@@ -28,7 +28,7 @@ namespace Dorlerio.Core
         /// 17 bytes is the full HID report size that CheckReportLengths insists on for both
         /// directions.
         /// </summary>
-        private readonly byte[] buffer = new byte[17];
+        private readonly byte[] buffer = new byte[McuProtocol.ReportLength];
         private GCHandle pin;
         private readonly IntPtr overlapped;
         private readonly ManualResetEvent done = new ManualResetEvent(false);
@@ -187,8 +187,8 @@ namespace Dorlerio.Core
                 // Both kinds share product 0x0001 and are told apart by vendor ID.
                 if (!Native.HidD_GetAttributes(handle, ref attributes) || attributes.Product != 0x0001)
                     return false;
-                if (attributes.Vendor == 0x1221) kind = McuKind.BrainBeat;
-                else if (attributes.Vendor == 0x0DFE) kind = McuKind.IMHome;
+                if (attributes.Vendor == McuProtocol.BrainBeatVendor) kind = McuKind.BrainBeat;
+                else if (attributes.Vendor == McuProtocol.IMHomeVendor) kind = McuKind.IMHome;
                 else return false;
                 // Identity alone is not enough: pick the single endpoint too.
                 try { CheckReportLengths(handle); } catch (IOException) { return false; }
@@ -207,7 +207,7 @@ namespace Dorlerio.Core
                 Native.Caps caps;
                 // 0x110000 is HIDP_STATUS_SUCCESS.
                 if (Native.HidP_GetCaps(data, out caps) != 0x110000
-                    || caps.Input != 17 || caps.Output != 17)
+                    || caps.Input != McuProtocol.ReportLength || caps.Output != McuProtocol.ReportLength)
                     throw new IOException("Unexpected MCU HID reports.");
             }
             finally { Native.HidD_FreePreparsedData(data); }

@@ -89,7 +89,7 @@ public sealed class McuClient : IDisposable {
         }
     }
     private void ReadLoop(){
-        var report=new byte[17];
+        var report=new byte[McuProtocol.ReportLength];
         var header=Device.Header;
         try {
             while(!disposed) {
@@ -121,8 +121,8 @@ public sealed class McuClient : IDisposable {
         if(request==null) return;
         byte command=request.Packet[3],detail=request.Packet[4];
         // A command 0x01 also completes on an incoming 0x52 event, which serves as its reply.
-        bool stateCheck=McuProtocol.IsReply(raw,Device.Header,command,detail) || (command==0x01 && isEvent && frame.Command==0x52);
-        if(stateCheck && Complete(request)) request.Reply.TrySetResult(raw);
+        bool matches=McuProtocol.IsReply(raw,Device.Header,command,detail) || (command==0x01 && isEvent && frame.Command==0x52);
+        if(matches && Complete(request)) request.Reply.TrySetResult(raw);
     }
     private void WriteLoop(){
         try {

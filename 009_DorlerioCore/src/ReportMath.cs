@@ -44,8 +44,8 @@ namespace Dorlerio.Core
                 {
                     // Only early and late hits form the denominator; with none of either the share
                     // is null.
-                    int early = tasks.Sum(t => t.Metrics.EarlyHits + t.Metrics.LateHits);
-                    return early == 0 ? (double?)null : 100.0 * tasks.Sum(t => t.Metrics.LateHits) / early;
+                    int signed = tasks.Sum(t => t.Metrics.EarlyHits + t.Metrics.LateHits);
+                    return signed == 0 ? (double?)null : 100.0 * tasks.Sum(t => t.Metrics.LateHits) / signed;
                 }
                 default: throw new ArgumentException("Unknown report metric.");
             }

@@ -53,7 +53,7 @@ namespace Dorlerio.Core
         {
             var update = new SessionUpdate();
             if (!accepting) return update;
-            if (frame.Command == 80)
+            if (frame.Command == 0x50)
             {
                 // Repeated or out-of-range beat counters are dropped so they cannot move the
                 // expected sequence or double count.
@@ -61,7 +61,7 @@ namespace Dorlerio.Core
                 counterSeen[frame.Counter] = true; counterCount++;
                 ReceiveBeat(frame.Counter, update);
             }
-            else if (frame.Command == 81 && frame.Counter >= 0 && frame.Counter < main + countIn && !ReceiveInput(frame, receiptMs, raw, update)) return update;
+            else if (frame.Command == 0x51 && frame.Counter >= 0 && frame.Counter < main + countIn && !ReceiveInput(frame, receiptMs, raw, update)) return update;
             update.CountInRemaining = countInRemaining;
             // Count-in stats cover the beats announced so far, extended to include any later hit.
             if (!countInFinished) update.CountInStats = countInBoard.Snapshot(Math.Max(countIn - countInRemaining + 1, countInBoard.LastHitIndex + 1));
