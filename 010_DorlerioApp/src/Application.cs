@@ -164,7 +164,7 @@ namespace Dorlerio.App
             var transform=new TransformGroup();
             transform.Children.Add(new ScaleTransform(left?-scale:scale,scale,12,12));
             transform.Children.Add(new TranslateTransform(dx,0));
-            var group=new Canvas{Width=24,Height=24,RenderTransform=transform}; ;group.Children.Add(shape);c.Children.Add(group);
+            var group=new Canvas{Width=24,Height=24,RenderTransform=transform};group.Children.Add(shape);c.Children.Add(group);
         }
         /// <summary>
         /// Frozen brushes cannot change, so one instance can be shared by many badges.
@@ -264,14 +264,14 @@ namespace Dorlerio.App
             return application.Run(window);
         }
 
-        static void Feed(TrainingPage window,Dorlerio.Core.SessionEngine engine,Dorlerio.Core.SessionSettings settings,int seconds)
+        static void Feed(TrainingPage page,Dorlerio.Core.SessionEngine engine,Dorlerio.Core.SessionSettings settings,int seconds)
         {
             var random=new Random(20261019);
             // This is the beat period in ms. At 54 BPM it is 60000/54 = 1111.1, times 0.9958 is
             // about 1106.5.
             double beat=60000.0/settings.TempoBpm*0.9958;
             // The first beat is scheduled 300 ms ahead of the current page time.
-            double start=window.Now+300;
+            double start=page.Now+300;
             var events=new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<double,byte[]>>();
             // The event count is capped by both duration and repetitions. For 11 s: 11000/1106.5 =
             // 9.9, which truncates to 9, plus 1 gives 10 beats.
@@ -291,14 +291,14 @@ namespace Dorlerio.App
             // than generation order.
             foreach(var e in events.OrderBy(x=>x.Key))
             {
-                while (window.Now<e.Key) System.Threading.Thread.Sleep(1);
+                while (page.Now<e.Key) System.Threading.Thread.Sleep(1);
                 Dorlerio.Core.McuFrame frame;
                 Dorlerio.Core.McuProtocol.TryEvent(e.Value,(byte)67,out frame);
-                var update=engine.Receive(frame,(long)window.Now,e.Value);
+                var update=engine.Receive(frame,(long)page.Now,e.Value);
                 // The receive time is captured on the feeder thread. Apply then runs on the UI
                 // thread with that timestamp, so dispatcher delay shows up as latency.
-                double at=window.Now;
-                window.Dispatcher.BeginInvoke((Action)(()=>window.Apply(update,at)));
+                double at=page.Now;
+                page.Dispatcher.BeginInvoke((Action)(()=>page.Apply(update,at)));
             }
         }
         static byte[] BeatFrame(int counter)
@@ -309,13 +309,13 @@ namespace Dorlerio.App
         }
         static byte[] InputFrame(int counter,int error)
         {
-            // The frame carries no sign. Lateness is 1 for an error of zero or above and 3 for a
+            // The frame carries no sign. The zone is 1 for an error of zero or above and 3 for a
             // negative error, and the size goes in bytes 8–9.
-            int magnitude=Math.Abs(error); int lateness=error>=0?1:3;
+            int magnitude=Math.Abs(error); int zone=error>=0?1:3;
             var frame=new byte[]{0,0x3A,67,81,0,0,0,0,0,0,0,0x3A,69,0,0,0,0};
             // In input frames the counter sits in bytes 5–6, big-endian.
             frame[5]=(byte)(counter>>8);frame[6]=(byte)counter;
-            frame[8]=(byte)(magnitude>>8);frame[9]=(byte)magnitude;frame[10]=(byte)lateness;return frame;
+            frame[8]=(byte)(magnitude>>8);frame[9]=(byte)magnitude;frame[10]=(byte)zone;return frame;
         }
 
         static void Report(string output,int width,int height,int seconds,System.Collections.Generic.List<double> frames,

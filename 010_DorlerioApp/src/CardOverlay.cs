@@ -141,7 +141,7 @@ namespace Dorlerio.App
             // 576 is the card's bottom edge when raise is zero.
             double cx = centerX, bottom = 576 - raise;
             // The scale is whichever axis needs more room. A corner dragged 300 px from the centre
-            // on a strip 852 px wide gives 600 / 900 = 0.667.
+            // on the 854 px wide strip and bar gives 600 / 854 = 0.70.
             double w = Math.Abs(p.X - cx) * 2 / (CardStrip.StripWidth + 48);
             double h = (bottom - p.Y) / 86;
             SetScale(Math.Max(w, h));

@@ -301,11 +301,11 @@ namespace Dorlerio.App {
             if (!payload.ContainsKey("extensions")) payload["extensions"] = new Dictionary<string, object>();
 
             // 원문 행 연결: 사람·기록·입력이 가리키는 원문 행과, 어느 기록에도 묶이지 않은 입력 행.
-            var trainRows = archive != null && archive.TraineeRow() != null ? (long)Sqlite.Value.Decode(archive.TraineeRow()["#rowid"]) : 1L;
-            var trainLink = RowLink(db, "Trainees", trainRows) ?? RowLink(db, "Trainees", 1L);
+            var traineeRowid = archive != null && archive.TraineeRow() != null ? (long)Sqlite.Value.Decode(archive.TraineeRow()[Sqlite.Value.RowId]) : 1L;
+            var traineeLink = RowLink(db, "Trainees", traineeRowid) ?? RowLink(db, "Trainees", 1L);
             var linkedTriggers = new HashSet<long>(tasks.Where(t => t.Native != null).SelectMany(t => t.Native.Triggers));
             var linksDoc = Obj("format", "dorlerio.native-links", "schema", "2.0", "document_id", documentId,
-                "people", Obj(personId, Obj("native_file_id", trainLink != null ? ((Dictionary<string, object>)trainLink["base"])["FileID"] : (object)N(), "row", trainLink)),
+                "people", Obj(personId, Obj("native_file_id", traineeLink != null ? ((Dictionary<string, object>)traineeLink["base"])["FileID"] : (object)N(), "row", traineeLink)),
                 "records", taskLinks,
                 "orphan_triggers", db.Rows("SELECT rowid AS r FROM TriggerData").Select(x => (long)Sqlite.Value.Decode(x["r"])).Where(r => !linkedTriggers.Contains(r)).Select(r => (object)RowLink(db, "TriggerData", r)).ToArray());
 

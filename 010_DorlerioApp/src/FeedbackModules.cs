@@ -28,7 +28,7 @@ namespace Dorlerio.App
             public string Id { get { return id; } }
             public string Name { get { return name; } }
             public int Order { get { return order; } }
-            public int ApiVersion { get { return 1; } }
+            public int ApiVersion { get { return FeedbackApi.Version; } }
 
             public IFeedbackScene CreateScene()
             {
@@ -134,9 +134,9 @@ namespace Dorlerio.App
                             // already accepted from it stay.
                             IFeedbackModule module = (IFeedbackModule)Activator.CreateInstance(type);
                             creatable++;
-                            if (module.ApiVersion != 1)
+                            if (module.ApiVersion != FeedbackApi.Version)
                             {
-                                problems.Add(name + ": API " + module.ApiVersion + " (DORLERIO uses " + 1 + ")");
+                                problems.Add(name + ": API " + module.ApiVersion + " (DORLERIO uses " + FeedbackApi.Version + ")");
                             }
                             else if (module.Id == null || !IdPattern.IsMatch(module.Id))
                             {

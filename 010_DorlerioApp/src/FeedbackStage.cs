@@ -20,7 +20,6 @@ namespace Dorlerio.App
         }
 
         const double PulseMs = 220, CardPopMs = 260, BoostMs = 1400, Idle = 0.25, SparkMs = 900;
-        static readonly Color Gold = Color.FromRgb(245,183,46);
 
         readonly Ellipse ring = new Ellipse { Width = 132, Height = 132, StrokeThickness = 10 };
         readonly Ellipse disc = new Ellipse { Width = 56, Height = 56 };
@@ -109,7 +108,7 @@ namespace Dorlerio.App
             boostText = Ui.Text("", 16, FontWeights.Bold, "Surface");
             boost = new Border
             {
-                Child = boostText, Background = new SolidColorBrush(Gold), CornerRadius = new CornerRadius(999),
+                Child = boostText, Background = new SolidColorBrush(Kit.Gold), CornerRadius = new CornerRadius(999),
                 Padding = new Thickness(14,5,14,5), Margin = new Thickness(20,0,0,0), VerticalAlignment = VerticalAlignment.Center,
                 Opacity = 0, RenderTransform = boostScale, RenderTransformOrigin = new System.Windows.Point(0.5,0.5)
             };
@@ -133,7 +132,7 @@ namespace Dorlerio.App
                 s.Shape = new System.Windows.Shapes.Path
                 {
                     Data = Geometry.Parse("M0,-8 L2,-2 L8,0 L2,2 L0,8 L-2,2 L-8,0 L-2,-2 Z"),
-                    Opacity = 0, RenderTransform = tf, Fill = new SolidColorBrush(Gold)
+                    Opacity = 0, RenderTransform = tf, Fill = new SolidColorBrush(Kit.Gold)
                 };
                 pool[i] = s;
                 sparks.Children.Add(s.Shape);
@@ -240,7 +239,7 @@ namespace Dorlerio.App
             cardAt = double.NaN;                                       // start clock on next frame
             // The middle card's burst skips count-in hits, and is skipped when rewards or cards
             // are hidden.
-            if (card == 2 && !lead && rewards && showCards) QueueBurst(cards[2], 10, Color.FromRgb(47,181,107));
+            if (card == 2 && !lead && rewards && showCards) QueueBurst(cards[2], 10, Kit.Good);
         }
 
         public void Boost(int count)
@@ -251,7 +250,7 @@ namespace Dorlerio.App
             boostAt = double.NaN;
             gaugeFlashAt = double.NaN;
             // With cards hidden the boost burst comes from the gauge instead.
-            if (rewards) QueueBurst(showCards ? (FrameworkElement)cards[2] : gauge, 30, Gold);
+            if (rewards) QueueBurst(showCards ? (FrameworkElement)cards[2] : gauge, 30, Kit.Gold);
         }
 
         // Queue the burst for the next rendered frame.
@@ -296,7 +295,7 @@ namespace Dorlerio.App
                 // sparks back down.
                 s.Vy = Math.Sin(angle) * speed - 0.15;
                 s.Spin = 0.6 + random.NextDouble() * 0.8;
-                ((SolidColorBrush)s.Shape.Fill).Color = random.Next(3) == 0 ? Gold : pendingColor;
+                ((SolidColorBrush)s.Shape.Fill).Color = random.Next(3) == 0 ? Kit.Gold : pendingColor;
                 emitted++;
             }
         }
@@ -328,14 +327,14 @@ namespace Dorlerio.App
             // last 420 ms; 420 is 1400 × 0.3, so opacity runs from 1 down to 0 at b = 1400.
             boost.Opacity = b < 0 || b > BoostMs ? 0 : b < BoostMs * 0.7 ? 1 : (BoostMs - b) / 420;
             boostScale.ScaleX = boostScale.ScaleY = 1 + 0.35 * Fade(b, 320);
-            double g2 = Fade(nowMs - gaugeFlashAt, 700);
+            double flash = Fade(nowMs - gaugeFlashAt, 700);
             gauge.Opacity = 1;
-            if (g2 > 0)
+            if (flash > 0)
             {
                 foreach (Ellipse dot in gauge.Children)
                 {
-                    dot.Fill = new SolidColorBrush(Color.FromArgb((byte)(255 * g2), Gold.R, Gold.G, Gold.B));
-                    dot.Stroke = Ui.Brush(g2 > 0.05 ? "Good" : "Field");
+                    dot.Fill = new SolidColorBrush(Color.FromArgb((byte)(255 * flash), Kit.Gold.R, Kit.Gold.G, Kit.Gold.B));
+                    dot.Stroke = Ui.Brush(flash > 0.05 ? "Good" : "Field");
                 }
             }
             else if (gaugeFlashAt > double.NegativeInfinity && nowMs - gaugeFlashAt < 760)
@@ -359,7 +358,7 @@ namespace Dorlerio.App
             }
             // True while anything is still moving or fading, so the caller can keep asking for
             // frames; with expectBeats false and nothing in motion it can stop.
-            return expectBeats || p > 0 || c > 0 || boost.Opacity > 0 || busy || g2 > 0;
+            return expectBeats || p > 0 || c > 0 || boost.Opacity > 0 || busy || flash > 0;
         }
 
         static double Fade(double t, double length)

@@ -180,7 +180,7 @@ namespace Dorlerio.App {
             var order = Line("First result to Latest result (inclusive)", 10.5, Soft, FontWeights.Normal); order.Margin = new Thickness(0, 12, 0, 6);
             sheet.Children.Add(order);
             foreach (var a in chosen) sheet.Children.Add(Line(label(a) + " | " + when(a) + " | ID " + a.Id +
-                (a.Steps.Count < 14 ? " | " + a.Steps.Count + " of 14 tasks" : ""), 9.5, Ink, FontWeights.Normal));
+                (a.Steps.Count < LtaMath.Steps ? " | " + a.Steps.Count + " of 14 tasks" : ""), 9.5, Ink, FontWeights.Normal));
             if (sequence) sheet.Children.Add(Line("Baseline: " + label(chosen[0]) + "; target: " + label(chosen[chosen.Count - 1]) + ". Mean change = (baseline - target) / baseline × 100.", 11, Ink, FontWeights.SemiBold));
 
             // The label column is narrower relative to data columns in comparison mode. With one
@@ -203,10 +203,10 @@ namespace Dorlerio.App {
             if (sequence) headerRow.Add(PaperCell(10.5, FontWeights.SemiBold, HeadFill, "Mean change %",
                 "#" + (all.IndexOf(chosen[0]) + 1) + " -> #" + (all.IndexOf(chosen[chosen.Count - 1]) + 1)));
             add(headerRow.ToArray());
-            for (int s = 0; s < 14 + LtaMath.Groups.Length; s++) {
-                bool group = s >= 14;
+            for (int s = 0; s < LtaMath.Steps + LtaMath.Groups.Length; s++) {
+                bool group = s >= LtaMath.Steps;
                 var cells = new List<Border> { group
-                    ? PaperCell(10, FontWeights.Normal, null, LtaMath.GroupNames[s - 14], "Tasks " + string.Join(", ", LtaMath.Groups[s - 14]))
+                    ? PaperCell(10, FontWeights.Normal, null, LtaMath.GroupNames[s - LtaMath.Steps], "Tasks " + string.Join(", ", LtaMath.Groups[s - LtaMath.Steps]))
                     : PaperCell(10, FontWeights.Normal, null, (s + 1) + ". " + StepLabel(s + 1)) };
                 foreach (var participant in lta) cells.Add(PaperCell(10, FontWeights.Normal, null, ItemLines(participant[s])));
                 if (sequence) {
@@ -250,7 +250,7 @@ namespace Dorlerio.App {
         /// Task 14 repeats an earlier movement, so it gets its own label instead of the movement
         /// name.
         /// </summary>
-        private static string StepLabel(int step) => step == 14 ? "Two Hands (repeat)" : Movements.Name(LtaMath.MovementOf(step));
+        private static string StepLabel(int step) => step == LtaMath.Steps ? "Two Hands (repeat)" : Movements.Name(LtaMath.MovementOf(step));
         /// <summary>
         /// "0.##" keeps at most two decimals and drops trailing zeros, for example 12.50 → "12.5".
         /// The invariant culture always uses a dot.
@@ -258,13 +258,13 @@ namespace Dorlerio.App {
         private static string Number(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
         private static FrameworkElement Report(TraineeProfile trainee, List<ReportsPage.Assessment> all, List<ReportsPage.Assessment> chosen) {
-            bool selected = chosen.Count > 1;
+            bool sequence = chosen.Count > 1;
             var lta = chosen.Select(a => LtaMath.Items(a.Steps, StepLabel)).ToList();
             Func<ReportsPage.Assessment, int> number = a => all.IndexOf(a) + 1;
             Func<ReportsPage.Assessment, string> label = a => "#" + number(a) + " " + a.Stage;
             var stack = new StackPanel();
             var head = Ui.Columns(Ui.Star(), GridLength.Auto);
-            head.Children.Add(Ui.At(Ui.Stack(Ui.Text(selected ? "DORLERIO LTA Selected Assessment Comparison" : "DORLERIO LTA Individual Result", 22, FontWeights.Bold, "Ink"),
+            head.Children.Add(Ui.At(Ui.Stack(Ui.Text(sequence ? "DORLERIO LTA Selected Assessment Comparison" : "DORLERIO LTA Individual Result", 22, FontWeights.Bold, "Ink"),
                 Ui.Text(trainee.Name + (trainee.ExternalId.Length > 0 ? "  ·  ID " + trainee.ExternalId : ""), 14.5, FontWeights.SemiBold, "Ink")), 0, 0));
             var demo = Ui.Stack(Ui.Muted(chosen.Count + " selected assessment" + (chosen.Count == 1 ? "" : "s"), 12.5),
                 Ui.Muted("Date of birth " + (trainee.BirthDate.Length > 0 ? trainee.BirthDate : trainee.BirthYear > 0 ? trainee.BirthYear.ToString(Ci) : "—"), 12.5),
@@ -276,12 +276,12 @@ namespace Dorlerio.App {
             var facts = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
             // The ID is cut to 8 characters on screen. The printed sheet shows it in full.
             foreach (var a in chosen) facts.Children.Add(Ui.Muted(label(a) + "  |  " + a.Started.ToString("yyyy-MM-dd HH:mm", Ci) + "  |  " + a.Id.Substring(0, Math.Min(8, a.Id.Length)) + "  ·  " + a.Steps.Count + " of 14 tasks", 12.5));
-            if (selected) facts.Children.Add(Ui.Text("Baseline: " + label(chosen[0]) + "; target: " + label(chosen[chosen.Count - 1]) + ".  Mean change = (baseline − target) ÷ baseline × 100", 12.5, FontWeights.SemiBold, "Ink"));
+            if (sequence) facts.Children.Add(Ui.Text("Baseline: " + label(chosen[0]) + "; target: " + label(chosen[chosen.Count - 1]) + ".  Mean change = (baseline − target) ÷ baseline × 100", 12.5, FontWeights.SemiBold, "Ink"));
             stack.Children.Add(facts);
 
             var columns = new List<GridLength> { Ui.Star(1.6) };
             for (int i = 0; i < chosen.Count; i++) columns.Add(Ui.Star(1.15));
-            if (selected) columns.Add(Ui.Star(0.9));
+            if (sequence) columns.Add(Ui.Star(0.9));
             var grid = Ui.Columns(columns.ToArray());
             int row = 0;
             // A shaded row adds a background Border before its cells, spanning all of the row's
@@ -300,24 +300,24 @@ namespace Dorlerio.App {
             };
             var header = new List<UIElement> { Ui.Text("Exercise / Measurement", 12.5, FontWeights.SemiBold, "Muted") };
             foreach (var a in chosen) { var st = Ui.Stack(Ui.Text(label(a), 12.5, FontWeights.SemiBold, "Muted"), Ui.Muted(a.Started.ToString("yyyy-MM-dd HH:mm", Ci), 11.5)); foreach (TextBlock line in st.Children) line.HorizontalAlignment = HorizontalAlignment.Center; header.Add(st); }
-            if (selected) { var s = Ui.Stack(Ui.Text("Mean change %", 12.5, FontWeights.SemiBold, "Muted"), Ui.Muted("#" + number(chosen[0]) + " → #" + number(chosen[chosen.Count - 1]), 11.5)); foreach (TextBlock line in s.Children) line.HorizontalAlignment = HorizontalAlignment.Center; header.Add(s); }
+            if (sequence) { var s = Ui.Stack(Ui.Text("Mean change %", 12.5, FontWeights.SemiBold, "Muted"), Ui.Muted("#" + number(chosen[0]) + " → #" + number(chosen[chosen.Count - 1]), 11.5)); foreach (TextBlock line in s.Children) line.HorizontalAlignment = HorizontalAlignment.Center; header.Add(s); }
             addRow(header.ToArray(), false);
             // The header underline sits in row 0 and spans every column. It must be added after
             // the header row so it draws over the header cells.
             grid.Children.Add(Ui.At(new Border { Height = 1, Background = Ui.Brush("Line"), VerticalAlignment = VerticalAlignment.Bottom }, 0, 0));
             Grid.SetColumnSpan(grid.Children[grid.Children.Count - 1], columns.Count);
 
-            int total = 14 + LtaMath.Groups.Length;
+            int total = LtaMath.Steps + LtaMath.Groups.Length;
             for (int s = 0; s < total; s++) {
-                bool group = s >= 14;
-                var rowLabel = group ? Ui.Stack(Ui.Text(LtaMath.GroupNames[s - 14], 13.5, FontWeights.SemiBold, "Ink"), Ui.Muted("Tasks " + string.Join(", ", LtaMath.Groups[s - 14].Select(x => x.ToString(Ci))), 11.5))
+                bool group = s >= LtaMath.Steps;
+                var rowLabel = group ? Ui.Stack(Ui.Text(LtaMath.GroupNames[s - LtaMath.Steps], 13.5, FontWeights.SemiBold, "Ink"), Ui.Muted("Tasks " + string.Join(", ", LtaMath.Groups[s - LtaMath.Steps].Select(x => x.ToString(Ci))), 11.5))
                     : Ui.Text((s + 1) + ". " + StepLabel(s + 1), 13.5) as UIElement;
                 var cells = new List<UIElement> { rowLabel };
                 foreach (var participant in lta) cells.Add(Cell(participant[s], 13.5, 12.5));
                 // On screen the change keeps two fixed decimals and a "+" on gains. Positive is
                 // coloured good, negative danger, and zero muted. The printed sheet uses "0.##"
                 // with no sign.
-                if (selected) { var delta = LtaMath.Improvement(lta[0][s].Mean, lta[lta.Count - 1][s].Mean); cells.Add(Ui.Text(delta == null ? "—" : (delta > 0 ? "+" : "") + delta.Value.ToString("0.00", Ci) + "%", 13.5, FontWeights.SemiBold, delta > 0 ? "Good" : delta < 0 ? "Danger" : "Muted")); }
+                if (sequence) { var delta = LtaMath.Improvement(lta[0][s].Mean, lta[lta.Count - 1][s].Mean); cells.Add(Ui.Text(delta == null ? "—" : (delta > 0 ? "+" : "") + delta.Value.ToString("0.00", Ci) + "%", 13.5, FontWeights.SemiBold, delta > 0 ? "Good" : delta < 0 ? "Danger" : "Muted")); }
                 addRow(cells.ToArray(), group);
             }
 
@@ -332,7 +332,7 @@ namespace Dorlerio.App {
                     foreach (TextBlock line in c.Children) { line.HorizontalAlignment = HorizontalAlignment.Center; line.TextAlignment = TextAlignment.Center; }
                     cells.Add(c);
                 }
-                if (selected) cells.Add(Ui.Muted("—", 13.5));
+                if (sequence) cells.Add(Ui.Muted("—", 13.5));
                 addRow(cells.ToArray(), false);
             }
 
@@ -343,7 +343,7 @@ namespace Dorlerio.App {
                 "A task counts only when it was completed with valid inputs; a missing, skipped or stopped task is blank (—).",
                 "A group's ms is the plain mean of its tasks' means (each task one term, not weighted by inputs); its E/L is the mean of the tasks' percentages. Blank tasks are left out, so a group averages the tasks that were measured and is blank only when none was.",
                 "Best / Worst: the lowest / highest ms among the defined items of the 14 tasks and 8 groups (22 items); ties are all listed.",
-                selected ? "Mean change = (baseline − target) ÷ baseline × 100, first vs last selected assessment, 2 decimals; positive means the error shrank (improvement). Blank if either side is blank or the baseline is 0. Best / Worst and E/L have no change." : ""
+                sequence ? "Mean change = (baseline − target) ÷ baseline × 100, first vs last selected assessment, 2 decimals; positive means the error shrank (improvement). Blank if either side is blank or the baseline is 0. Best / Worst and E/L have no change." : ""
             };
             foreach (var n in noteText.Where(n => n.Length > 0)) notes.Children.Add(Ui.Muted("· " + n, 11.5));
             stack.Children.Add(notes);

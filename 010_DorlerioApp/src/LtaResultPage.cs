@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using Dorlerio.Core;
 
 namespace Dorlerio.App
 {
@@ -42,8 +43,8 @@ namespace Dorlerio.App
                 Ui.Text("LTA " + stage + " result", 30, FontWeights.Bold, "Ink")), 0, 0));
             var done = current == null ? 0 : current.Steps.Count;
             // 14 is the full step count for a stage. Any smaller count gets the warning colours.
-            var chip = Ui.Pill(done + " of 14 steps completed", done == 14 ? "GoodSoft" : "WarnSoft",
-                done == 14 ? "Good" : "WarnInk");
+            var chip = Ui.Pill(done + " of 14 steps completed", done == LtaMath.Steps ? "GoodSoft" : "WarnSoft",
+                done == LtaMath.Steps ? "Good" : "WarnInk");
             chip.VerticalAlignment = VerticalAlignment.Bottom;
             header.Children.Add(Ui.At(chip, 1, 0));
             stack.Children.Add(header);
@@ -69,11 +70,11 @@ namespace Dorlerio.App
             // the report and next buttons.
             if (continueLta != null)
             {
-                var idle = Ui.Secondary("Continue LTA");
-                idle.Height = 52;
-                idle.Click += (_, _) => continueLta();
-                buttons.Children.Add(idle);
-                idle.Margin = new Thickness(12, 0, 0, 0);
+                var continueButton = Ui.Secondary("Continue LTA");
+                continueButton.Height = 52;
+                continueButton.Click += (_, _) => continueLta();
+                buttons.Children.Add(continueButton);
+                continueButton.Margin = new Thickness(12, 0, 0, 0);
             }
             var go = new Button { Content = nextLabel + "  ›", Style = Ui.Style("Primary"), Height = 52, Margin = new Thickness(12, 0, 0, 0) };
             go.Click += (_, _) => next();
