@@ -64,7 +64,7 @@ namespace Dorlerio.App
             {
                 if (Kind == "LTA")
                     return "LTA " + Stage + " · " + Step + ". " +
-                        (Step == 14 ? "Two Hands (repeat)" : Movements.Name(MovementId));
+                        (Step == LtaMath.Steps ? "Two Hands (repeat)" : Movements.Name(MovementId));
                 return (Kind == "RT" ? "" : Kind + " · ") + Movements.Name(MovementId);
             }
         }
@@ -234,10 +234,10 @@ namespace Dorlerio.App
         {
             var tasks = new List<PlanTask>();
             string assessment = Guid.NewGuid().ToString("N");
-            for (int step = 1; step <= 14; step++)
+            for (int step = 1; step <= LtaMath.Steps; step++)
             {
                 // Feedback sound is on only for step 14.
-                var t = Task("LTA", LtaMath.MovementOf(step), LtaMath.RepetitionsOf(step), 15, 100, false, step == 14);
+                var t = Task("LTA", LtaMath.MovementOf(step), LtaMath.RepetitionsOf(step), 15, 100, false, step == LtaMath.Steps);
                 t.Stage = stage;
                 t.Step = step;
                 t.AssessmentId = assessment;

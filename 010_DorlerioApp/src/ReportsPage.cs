@@ -12,7 +12,7 @@ using Dorlerio.Core;
 namespace Dorlerio.App
 {
     /// <summary>
-    /// Chapter 7: Reports. Graphs and tables across sessions: Mean ms, SOB%, BTB, Late%, and
+    /// Reports. Graphs and tables across sessions: Mean ms, SOB%, BTB, Late%, and
     /// regularly developed short tests (ST1/ST2) by visit. Baseline comparison over all exercises
     /// or per exercise. Everything charted is in the printable report too.
     /// </summary>
@@ -100,15 +100,15 @@ namespace Dorlerio.App
             period = new Chips(Chips.Of("all", "All dates", "30", "Last 30 days", "7", "Last 7 days"), "all");
             var exercises = new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("14", "All exercises")
+                new KeyValuePair<string, string>(ReportMath.AllExercises.ToString(Ci), "All exercises")
             };
             foreach (int id in all.Select(r => r.MovementId).Distinct().OrderBy(x => x))
                 exercises.Add(new KeyValuePair<string, string>(
                     id.ToString(Ci), Movements.Name(id)));
-            exercise = new Chips(exercises, "14");
+            exercise = new Chips(exercises, ReportMath.AllExercises.ToString(Ci));
             // "SOB count" is left out of the on-screen metric chips. It is still a ReportMath
             // metric.
-            metric = new Chips(Dorlerio.Core.ReportMath.Metrics
+            metric = new Chips(ReportMath.Metrics
                 .Where(m => m != "SOB count").Select(m => new KeyValuePair<string, string>(m, m)), "Mean ms");
             baseline = new Chips(Chips.Of("previous", "vs Previous", "best", "vs Best"), "previous");
             period.Changed += (s) => Refresh();
@@ -197,8 +197,8 @@ namespace Dorlerio.App
         {
             var sel = InPeriod();
             var sessions = Sessions(sel);
-            // Exercise id 14 is the "All exercises" choice, not a single movement. Comparison and
-            // ChartBlock treat 14 the same way.
+            // Exercise id AllExercises is the "All exercises" choice, not a single movement.
+            // Comparison and ChartBlock treat it the same way.
             int ex = int.Parse(exercise.Selected, Ci);
             chartHost.Content = ChartBlock(sessions, ex, metric.Selected, 300);
             compareHost.Content = Comparison(sessions, baseline.Selected == "best");
@@ -215,9 +215,9 @@ namespace Dorlerio.App
         static UIElement ChartBlock(List<ReportSession> sessions, int ex, string name, double height)
         {
             var points = sessions.Select(s => new KeyValuePair<string, double?>(
-                s.Label, Dorlerio.Core.ReportMath.Value(s, ex, name))).ToList();
-            string title = (ex == 14 ? "All Exercises" : Movements.Name(ex)) + " · " + name + " by session";
-            string good = Dorlerio.Core.ReportMath.LowerIsBetter(name) ? "lower is better"
+                s.Label, ReportMath.Value(s, ex, name))).ToList();
+            string title = (ex == ReportMath.AllExercises ? "All Exercises" : Movements.Name(ex)) + " · " + name + " by session";
+            string good = ReportMath.LowerIsBetter(name) ? "lower is better"
                             : name == "Late %" ? "50% = balanced early/late" : "higher is better";
             // Late % gets a reference line at 50. Any metric whose name ends in "%" is drawn on a
             // percent scale.
@@ -262,19 +262,19 @@ namespace Dorlerio.App
             };
             add(Ui.Muted("Exercise", 13), Ui.Muted(best ? "Best" : "Previous", 13),
                 Ui.Muted("Latest", 13), Ui.Muted("Change", 13));
-            for (int ex = 1; ex <= 14; ex++)
+            for (int ex = 1; ex <= ReportMath.AllExercises; ex++)
             {
-                double? now = Dorlerio.Core.ReportMath.Value(latest, ex, "Mean ms");
+                double? now = ReportMath.Value(latest, ex, "Mean ms");
                 double? before = best
-                    ? sessions.Select(s => Dorlerio.Core.ReportMath.Value(s, ex, "Mean ms")).Where(v => v != null).DefaultIfEmpty().Min()
-                    : prev != null ? Dorlerio.Core.ReportMath.Value(prev, ex, "Mean ms") : (double?)null;
+                    ? sessions.Select(s => ReportMath.Value(s, ex, "Mean ms")).Where(v => v != null).DefaultIfEmpty().Min()
+                    : prev != null ? ReportMath.Value(prev, ex, "Mean ms") : (double?)null;
                 // An exercise row is shown only if the latest session or the baseline has a value.
                 if (now == null && before == null) continue;
-                double? imp = Dorlerio.Core.ReportMath.Improvement(before, now, false);
+                double? imp = ReportMath.Improvement(before, now, false);
                 // Positive values get an explicit "+". The rounded value is printed, e.g. 12.4
                 // shows as "+12%".
                 string text = imp == null ? "—" : (imp > 0 ? "+" : "") + imp.Value.ToString("0", Ci) + "%";
-                add(Ui.Text(ex == 14 ? "All Exercises" : Movements.Name(ex), 14, ex == 14 ? FontWeights.Bold : FontWeights.Normal, "Ink"),
+                add(Ui.Text(ex == ReportMath.AllExercises ? "All Exercises" : Movements.Name(ex), 14, ex == ReportMath.AllExercises ? FontWeights.Bold : FontWeights.Normal, "Ink"),
                     Ui.Text(Ms(before), 14), Ui.Text(Ms(now), 14, FontWeights.SemiBold, "Ink"),
                     Ui.Text(text, 14, FontWeights.SemiBold, imp > 0 ? "Good" : (imp < 0 ? "Danger" : "Muted")));
             }
@@ -312,7 +312,7 @@ namespace Dorlerio.App
                 // wins. This holds only as long as file names sort in attempt order. Steps outside
                 // 1–14 are dropped.
                 foreach (var r in g.Where(r => r.Completed && !r.Skipped).OrderBy(r => r.File, StringComparer.Ordinal))
-                    if (r.Step >= 1 && r.Step <= 14) a.Steps[r.Step] = Store.ToReport(r).Metrics;
+                    if (r.Step >= 1 && r.Step <= LtaMath.Steps) a.Steps[r.Step] = Store.ToReport(r).Metrics;
                 groups.Add(a);
             }
             // Pre sorts first and Post last. Every other stage, any Mid name included, falls in
@@ -325,11 +325,11 @@ namespace Dorlerio.App
         {
             // Step 14 repeats a movement already covered, so it gets a fixed label instead of its
             // movement's name.
-            return step == 14 ? "Two Hands (repeat)" : Movements.Name(Dorlerio.Core.LtaMath.MovementOf(step));
+            return step == LtaMath.Steps ? "Two Hands (repeat)" : Movements.Name(LtaMath.MovementOf(step));
         }
 
         /// <summary>
-        /// Chapter 8 comparison over LTA records only: the three assessment tables side by side,
+        /// Comparison over LTA records only: the three assessment tables side by side,
         /// Pre → Mid → Post improvement, and (when there are several Mids) a choice of the Mid to show.
         /// </summary>
         static UIElement LtaBlock(List<ResultSummary> source, string midChoice, Action<string> chooseMid, Action openReport)
@@ -375,7 +375,7 @@ namespace Dorlerio.App
         internal static Grid LtaTable(Assessment pre, Assessment mid, Assessment post)
         {
             var sets = new[] { pre, mid, post }.Select(a => a == null ? null
-                : Dorlerio.Core.LtaMath.Items(a.Steps, s => StepLabel(s))).ToArray();
+                : LtaMath.Items(a.Steps, s => StepLabel(s))).ToArray();
             var grid = Ui.Columns(Ui.Star(1.5), Ui.Star(1.2), Ui.Star(1.2), Ui.Star(1.2), Ui.Star(0.8));
             int row = 0;
             Action<UIElement[]> add = cells =>
@@ -396,18 +396,18 @@ namespace Dorlerio.App
                 head(post, "Post"), Ui.Muted("Pre → Post", 13) });
             // Each item set holds 14 step rows followed by the group rows, so index i at 14 or
             // above maps to GroupNames[i − 14].
-            int total = 14 + Dorlerio.Core.LtaMath.Groups.Length;
+            int total = LtaMath.Steps + LtaMath.Groups.Length;
             for (int i = 0; i < total; i++)
             {
                 // The label comes from the first set that exists. When there are no sets at all,
                 // it is built from the step number or the group name.
                 string label = sets.Where(s => s != null).Select(s => s[i].Label).FirstOrDefault()
-                    ?? (i < 14 ? (i + 1) + ". " + StepLabel(i + 1) : Dorlerio.Core.LtaMath.GroupNames[i - 14]);
+                    ?? (i < LtaMath.Steps ? (i + 1) + ". " + StepLabel(i + 1) : LtaMath.GroupNames[i - LtaMath.Steps]);
                 // Only Pre and Post feed the improvement figure; Mid is shown but never compared.
-                double? imp = Dorlerio.Core.LtaMath.Improvement(
+                double? imp = LtaMath.Improvement(
                     sets[0] == null ? (double?)null : sets[0][i].Mean,
                     sets[2] == null ? (double?)null : sets[2][i].Mean);
-                bool group = i >= 14;
+                bool group = i >= LtaMath.Steps;
                 add(new UIElement[] { Ui.Text(label, 13.5, group ? FontWeights.SemiBold : FontWeights.Normal, "Ink"),
                     Cell(sets[0], i), Cell(sets[1], i), Cell(sets[2], i),
                     Ui.Text(imp == null ? "—" : imp.Value.ToString("0", Ci) + "%", 13.5, FontWeights.SemiBold,
@@ -421,7 +421,7 @@ namespace Dorlerio.App
                 foreach (var s in sets)
                 {
                     if (s == null) { extremes.Add(Ui.Muted("—", 13.5)); continue; }
-                    var value = Dorlerio.Core.LtaMath.Extreme(s, best);
+                    var value = LtaMath.Extreme(s, best);
                     var text = Ui.Text(value.Key == null ? "—"
                         : value.Key.Value.ToString("0.0", Ci) + " ms · " + string.Join(", ", value.Value), 12.5);
                     text.TextAlignment = TextAlignment.Right;
@@ -479,17 +479,17 @@ namespace Dorlerio.App
                 row++;
             };
             add("Visit", "ST1", "ST2", true);
-            Func<System.Linq.IGrouping<int, ResultSummary>, string> fmt = visit => visit.Key > 0 ? "V" + visit.Key : "—";
+            Func<System.Linq.IGrouping<int, ResultSummary>, string> visitLabel = visit => visit.Key > 0 ? "V" + visit.Key : "—";
             // Visits are shown newest first, limited to the given count. All visit-0 short tests
             // share one row labelled "—".
             foreach (var visit in st.GroupBy(r => r.Visit).OrderByDescending(g => g.Key).Take(limit))
-                add(fmt(visit), pickSplit(visit, "ST1"), pickSplit(visit, "ST2"), false);
+                add(visitLabel(visit), BestRepeat(visit, "ST1"), BestRepeat(visit, "ST2"), false);
             stack.Children.Add(grid);
             return stack;
         }
 
         /// <summary>Best (lowest mean) repeat of one ST kind in a visit: mean ms and SOB%.</summary>
-        static string pickSplit(System.Linq.IGrouping<int, ResultSummary> visit, string kind)
+        static string BestRepeat(System.Linq.IGrouping<int, ResultSummary> visit, string kind)
         {
             // Repeats without a mean sort last, so a repeat that has a mean always wins.
             var best = visit.Where(x => x.Kind == kind).OrderBy(x => x.MeanMs ?? double.MaxValue).FirstOrDefault();
@@ -591,7 +591,7 @@ namespace Dorlerio.App
                 Ui.Stack(Orientation.Vertical, 12, ChartBlock(sessions, ex, "BTB", 200), ChartBlock(sessions, ex, "Late %", 200)),
                 Two(Comparison(sessions, false), ShortTests(rows, 30))
             };
-            // Chapter 8 in the report/print version too.
+            // The LTA comparison is in the report/print version too.
             var assessments = Assessments(all);
             // The LTA page goes first and covers all records regardless of Period. It uses the
             // same Mid choice as the screen.

@@ -82,11 +82,11 @@ namespace Dorlerio.App
             var back = Ui.Secondary("Back to Today"); back.Click += (s, e) => shell.BackToToday();
             var again = Ui.Secondary("Redo task");
             again.Click += (s, e) => redoTask();
-            var next_ = new Button { Content = nextLabel + "  ›", Style = Ui.Style("Primary"), Height = 52 };
-            next_.Click += (s, e) => next();
+            var nextButton = new Button { Content = nextLabel + "  ›", Style = Ui.Style("Primary"), Height = 52 };
+            nextButton.Click += (s, e) => next();
             // All three buttons share one height so the action row lines up.
             back.Height = again.Height = 52;
-            var actions = Ui.Row(12, back, again, next_);
+            var actions = Ui.Row(12, back, again, nextButton);
             actions.HorizontalAlignment = HorizontalAlignment.Right;
             // Row 1 is Auto-sized, so the action bar stays at the bottom while the content above
             // scrolls.
@@ -253,13 +253,13 @@ namespace Dorlerio.App
                 dc.DrawEllipse(brushes[Store.CardOf(hit, result.Settings)], null,
                     new Point((hit.BeatIndex + 0.5) / total * w, y(hit.ErrorMs)), dot, dot);
 
-            var labeltype = new Typeface(Ui.Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+            var typeface = new Typeface(Ui.Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             var muted = Ui.Brush("Muted");
-            dc.DrawText(new FormattedText("+300 ms early", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, labeltype, 11.5, muted, 1), new Point(4, 4));
-            dc.DrawText(new FormattedText("300 ms late", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, labeltype, 11.5, muted, 1), new Point(4, h - 18));
+            dc.DrawText(new FormattedText("+300 ms early", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 11.5, muted, 1), new Point(4, 4));
+            dc.DrawText(new FormattedText("300 ms late", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 11.5, muted, 1), new Point(4, h - 18));
             if (result.Hits.Count == 0)
             {
-                var none = new FormattedText("No inputs were recorded", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, labeltype, 15, muted, 1);
+                var none = new FormattedText("No inputs were recorded", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 15, muted, 1);
                 dc.DrawText(none, new Point((w - none.Width) / 2, mid - 30));
             }
         }

@@ -42,13 +42,10 @@ namespace Dorlerio.App
         public string Source = "";
         public string Note = "";
         public double? Sd;
-        /// <summary>
-        /// As a worked case, an SD of 30 over a mean of 150 gives a value of 20.
-        /// </summary>
-        public double? Variability;      // CV: SD as a percentage of the mean response time.
-        public double? LatePercent;      // Percentage of evaluated beats responded to late (> 0 ms).
-        public int EarlyHits;            // Responses responded to early (< 0 ms) and within the hit window.
-        public int LateHits;             // Responses responded to late (> 0 ms) and within the hit window.
+        public double? Variability;      // Mean change in error between adjacent beats (TaskMetrics).
+        public double? LatePercent;      // Percentage of signed inputs that came late (< 0 ms).
+        public int EarlyHits;            // Inputs that came early (> 0 ms).
+        public int LateHits;             // Inputs that came late (< 0 ms).
         public double? Minutes;
         public double? SobPercentOfBeats;
         // Derived from the stored counts, never saved.

@@ -148,7 +148,7 @@ namespace Dorlerio.App
                 Snap(shell, Path.Combine(output, "4b-setup-lower.png"));
 
                 // The certification dialog for a sample session machine.
-                var certW = new CertifyWindow("BB00EXAMPLE01", "BrainBeat", "BBC01.04",
+                var certify = new CertifyWindow("BB00EXAMPLE01", "BrainBeat", "BBC01.04",
                     new[] { "1111111111111111", "2222222222222222", "3333333333333333" })
                 {
                     // With the shell as owner and without taking focus, the dialog stays in front
@@ -156,9 +156,9 @@ namespace Dorlerio.App
                     Owner = shell,
                     ShowActivated = false,
                 };
-                certW.Show();
-                Snap(certW, Path.Combine(output, "4c-certify.png"));
-                certW.Close();
+                certify.Show();
+                Snap(certify, Path.Combine(output, "4c-certify.png"));
+                certify.Close();
                 shell.CloseSetup();
 
                 shell.OpenPlans();
@@ -181,7 +181,7 @@ namespace Dorlerio.App
                 // A full lap of the target so the target graph has something on it.
                 var engine = new SessionEngine(tSettings);
                 // Beats count down, so beat numbers go from Repetitions - 1 toward 0. Each beat
-                // sends frame 80 with no error and then frame 81 carrying the error.
+                // sends frame 0x50 with no error and then frame 0x51 carrying the error.
                 engine.Segment(tSettings.Repetitions, 0);
                 // With 260 laps the beat number goes below zero whenever Repetitions is under 260.
                 const int laps = 260;
@@ -190,8 +190,8 @@ namespace Dorlerio.App
                     var beat = tSettings.Repetitions - 1 - i;
                     // Wide errors for most beats, tight ones for the last few.
                     var err = i >= laps - 5 ? random.Next(-12, 13) : random.Next(-60, 61);
-                    page.Apply(engine.Receive(Frame(80, beat, 0), 0, null), page.Now);
-                    page.Apply(engine.Receive(Frame(81, beat, err), 0, null), page.Now);
+                    page.Apply(engine.Receive(Frame(0x50, beat, 0), 0, null), page.Now);
+                    page.Apply(engine.Receive(Frame(0x51, beat, err), 0, null), page.Now);
                 }
                 Settle(shell);
                 Snap(shell, Path.Combine(output, "6-training.png"));
@@ -262,8 +262,8 @@ namespace Dorlerio.App
                     {
                         var beat = 199 - i;
                         var err = i == settled - 1 ? drawing.Item3 : random.Next(-drawing.Item4, drawing.Item4 + 1);
-                        mPage.Apply(mEngine.Receive(Frame(80, beat, 0), 0, null), mPage.Now);
-                        mPage.Apply(mEngine.Receive(Frame(81, beat, err), 0, null), mPage.Now);
+                        mPage.Apply(mEngine.Receive(Frame(0x50, beat, 0), 0, null), mPage.Now);
+                        mPage.Apply(mEngine.Receive(Frame(0x51, beat, err), 0, null), mPage.Now);
                     }
                     // Let the animation run for the given time before recording it.
                     var settleUntil = DateTime.Now.AddMilliseconds(drawing.Item5);
@@ -329,14 +329,14 @@ namespace Dorlerio.App
                         {
                             // The 3.5 s pause before the miss lets the reward animation from the
                             // exact beats run out first.
-                            var s = DateTime.Now.AddMilliseconds(3500);
-                            while (DateTime.Now < s)
+                            var pauseUntil = DateTime.Now.AddMilliseconds(3500);
+                            while (DateTime.Now < pauseUntil)
                             {
                                 Settle(shell);
                             }
                         }
-                        dPage.Apply(dEngine.Receive(Frame(80, 199 - i, 0), 0, null), dPage.Now);
-                        dPage.Apply(dEngine.Receive(Frame(81, 199 - i, err), 0, null), dPage.Now);
+                        dPage.Apply(dEngine.Receive(Frame(0x50, 199 - i, 0), 0, null), dPage.Now);
+                        dPage.Apply(dEngine.Receive(Frame(0x51, 199 - i, err), 0, null), dPage.Now);
                     }
                     // Capture times are measured from the last beat, and each one waits while the
                     // animation keeps running. Markers must go up in order or the later waits do
@@ -362,7 +362,7 @@ namespace Dorlerio.App
                 // Throws if visit ten has no test task at step 4.
                 var between = System.Linq.Enumerable.First(
                     trainee.Plan.Visits[9].Tasks, t => t.Kind == "LTA" && t.Step == 4);
-                shell.ShowFull(new LtaBetweenPage(between, 3, 14, () => {}, () => {}, () => {}));
+                shell.ShowFull(new LtaBetweenPage(between, 3, LtaMath.Steps, () => {}, () => {}, () => {}));
                 Snap(shell, Path.Combine(output, "14-lta-between.png"));
 
                 shell.ShowFull(new LtaResultPage(shell, trainee, between.AssessmentId, null,
@@ -562,10 +562,10 @@ namespace Dorlerio.App
             for (var i = 0; i < beats; i++)
             {
                 var beat = beats - 1 - i;
-                engine.Receive(Frame(80, beat, 0), i * 1107, null);
+                engine.Receive(Frame(0x50, beat, 0), i * 1107, null);
                 if (random.Next(40) > 0)
                 {
-                    engine.Receive(Frame(81, beat,
+                    engine.Receive(Frame(0x51, beat,
                         (int)(((random.NextDouble() * random.NextDouble() * 200) - 60) * spread)),
                         i * 1107 + 30, null);
                 }
