@@ -78,10 +78,10 @@ namespace Dorlerio.App {
         aTitle = "First LTA Date: " + (first == null ? "" : Date(first.Started));
         // Fourteen rows are fixed; row 14 repeats a movement under its own label and takes the
         // latest session's best through MovementOf like the other rows.
-        for (int m = 1; m <= 14; m++) {
+        for (int m = 1; m <= Dorlerio.Core.LtaMath.Steps; m++) {
           Dorlerio.Core.TaskMetrics thisLta;
           lines.Add(new Line {
-            Label = m + ". " + (m == 14 ? "Two Hands (repeat)" : Movements.Name(Dorlerio.Core.LtaMath.MovementOf(m))),
+            Label = m + ". " + (m == Dorlerio.Core.LtaMath.Steps ? "Two Hands (repeat)" : Movements.Name(Dorlerio.Core.LtaMath.MovementOf(m))),
             A = first != null && first.Steps.TryGetValue(m, out thisLta) ? Score.Of(thisLta, first.Started) : null,
             B = latest == null ? null : Score.Of(latest.Best(Dorlerio.Core.LtaMath.MovementOf(m)))
           });

@@ -137,11 +137,11 @@ namespace Dorlerio.App {
                 rewardVolumeRow.IsEnabled = rewardSound.IsChecked == true;
                 rewardVolumeRow.Opacity = rewardVolumeRow.IsEnabled ? 1 : 0.4;
             };
-            var vlabel = Ui.Muted("Volume", 14);
-            vlabel.VerticalAlignment = VerticalAlignment.Center;
+            var volumeLabel = Ui.Muted("Volume", 14);
+            volumeLabel.VerticalAlignment = VerticalAlignment.Center;
             rewardVolumeText.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             rewardVolumeText.VerticalAlignment = VerticalAlignment.Center;
-            rewardVolumeRow.Children.Add(Ui.At(vlabel, 0));
+            rewardVolumeRow.Children.Add(Ui.At(volumeLabel, 0));
             rewardVolumeRow.Children.Add(Ui.At(rewardVolume, 1));
             rewardVolumeRow.Children.Add(Ui.At(rewardVolumeText, 2));
 

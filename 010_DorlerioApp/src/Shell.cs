@@ -349,9 +349,9 @@ namespace Dorlerio.App
 			});
 			// The page is kept in training as well, which marks a run in progress until Completed
 			// fires.
-			var page = training = new TrainingPage(Devices, settings, trainee.Name, subtitle) { Day = day };
+			var trainingPage = training = new TrainingPage(Devices, settings, trainee.Name, subtitle) { Day = day };
 			if (fixedFeedback != null) training.LockFeedback(fixedFeedback);
-			page.Completed += result =>
+			trainingPage.Completed += result =>
 			{
 				// Cleared first so Closing, InstallUpdate and the rest of the shell stop treating
 				// a run as in progress.
@@ -361,7 +361,7 @@ namespace Dorlerio.App
 				// Personal stays as the starting point of the next task, current or not.
 				trainee.RememberPersonal(settings);
 				// Tasks without a plan entry are remembered under the kind "RT".
-				trainee.RememberLast(settings, task != null ? task.Kind : "RT", page.LastDifficulty);
+				trainee.RememberLast(settings, task != null ? task.Kind : "RT", trainingPage.LastDifficulty);
 				try { Store.Save(trainee); }
 				catch (Exception e) { App.Log("remember: " + e.GetBaseException().Message); }
 				ResultSummary saved = null;
@@ -395,11 +395,11 @@ namespace Dorlerio.App
 				// Movement ids run from 1 to Movements.Names.Length and wrap: with 5 names, 3
 				// gives 4 and 5 gives 1.
 				int nextMovement = movementId % Movements.Names.Length + 1;
-				string subtitle2 = nextTask != null ? "Next: " + nextTask.Title : "Next: " + Movements.Name(nextMovement);
-				Action again = nextTask != null
+				string nextLabel = nextTask != null ? "Next: " + nextTask.Title : "Next: " + Movements.Name(nextMovement);
+				Action next = nextTask != null
 					? delegate { BackToToday(nextTask.MovementId, nextTask); }
 					: delegate { BackToToday(nextMovement, null); };
-				fullLayer.Content = new ResultPage(this, trainee, movementId, result, saved, saveError, subtitle2, again,
+				fullLayer.Content = new ResultPage(this, trainee, movementId, result, saved, saveError, nextLabel, next,
 					delegate { BackToToday(movementId, task); }, task);
 			};
 			fullLayer.Content = training;
@@ -467,8 +467,8 @@ namespace Dorlerio.App
 		{
 			// Captured before replacing so Back returns to the same result page without rebuilding
 			// it.
-			var result = fullLayer.Content as UIElement;
-			ShowFull(new LtaReportPage(this, trainee, focusAssessmentId, delegate { ShowFull(result); }));
+			var previous = fullLayer.Content as UIElement;
+			ShowFull(new LtaReportPage(this, trainee, focusAssessmentId, delegate { ShowFull(previous); }));
 		}
 
 		public void ShowFull(UIElement content)

@@ -27,7 +27,6 @@ namespace Dorlerio.App
         private const double StarMs = 650;             // the star's flight after a catch
         private const double BoostMs = 1600, CloudStep = 64, RushSpeed = 0.9, RushLift = 40;
         private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
-        private static readonly Color Gold = Color.FromRgb(245, 183, 46);
 
         private bool trailShown;
 
@@ -195,7 +194,7 @@ namespace Dorlerio.App
             {
                 flying[i] = new Path
                 {
-                    Data = StarGeometry(16), Fill = new SolidColorBrush(Gold),
+                    Data = StarGeometry(16), Fill = new SolidColorBrush(Kit.Gold),
                     Stroke = Brushes.White, StrokeThickness = 1.5, Opacity = 0,
                     RenderTransform = new TranslateTransform()
                 };
@@ -209,13 +208,13 @@ namespace Dorlerio.App
                 Padding = new Thickness(18, 8, 18, 10),
                 Child = new StackPanel { Children = { starCount, gauge } }
             };
-            starCount.Foreground = new SolidColorBrush(Color.FromRgb(255, 224, 122));
+            starCount.Foreground = new SolidColorBrush(Kit.SoftGold);
             Canvas.SetLeft(gaugeBox, 1212);
             Canvas.SetTop(gaugeBox, 18);
             canvas.Children.Add(gaugeBox);
             banner.Width = 600;
             banner.TextAlignment = TextAlignment.Center;
-            banner.Foreground = new SolidColorBrush(Color.FromRgb(255, 224, 122));
+            banner.Foreground = new SolidColorBrush(Kit.SoftGold);
             bannerBox.Child = banner;
             bannerBox.Opacity = 0;
             bannerBox.CacheMode = new BitmapCache(1.3); // baked once per boost, eased here
@@ -460,7 +459,7 @@ namespace Dorlerio.App
             int lit = current % boostEvery;
             for (int i = 0; i < gauge.Children.Count; i++)
                 ((Ellipse)gauge.Children[i]).Fill = i < lit
-                    ? new SolidColorBrush(Gold)
+                    ? new SolidColorBrush(Kit.Gold)
                     : new SolidColorBrush(Color.FromArgb(80, 255, 255, 255));
         }
 
@@ -535,9 +534,9 @@ namespace Dorlerio.App
             velocity += (k * (target - x) - c * velocity) * dt;
             x += velocity * dt;
             double pop = Fade(nowMs - pulseAt, PulseMs);
-            // The tilt is the velocity scaled by RushLift and clamped to ±14 degrees. A velocity
+            // The tilt is the velocity scaled by 40 and clamped to ±14 degrees. A velocity
             // of 0.2 px/ms gives 8 degrees, and anything past 0.35 px/ms pins at 14.
-            balloonTilt.Angle = Math.Max(-14, Math.Min(14, velocity * RushLift));
+            balloonTilt.Angle = Math.Max(-14, Math.Min(14, velocity * 40));
             double rushTime = nowMs - boostAt;
             double rush = rewards ? Rush(rushTime) : 0; // 0 while away from the boost
 
@@ -666,7 +665,7 @@ namespace Dorlerio.App
         {
             // Ease-out to 1 over 150 ms, hold until 720 ms, then a quadratic fall to 0 at 1600 ms,
             // matching BoostMs. The curve is continuous at each joint.
-            if (t < 0 || t > 1600) return 0;
+            if (t < 0 || t > BoostMs) return 0;
             if (t < 150)
             {
                 double a = t / 150;

@@ -204,13 +204,13 @@ namespace Dorlerio.App {
             // The figures the reports compare between sets are measured once here and stored,
             // with pauses, resumes and disconnects as the cuts in the timing list.
             var cuts = result.Markers.Where(m => m.Kind == "Pause" || m.Kind == "Resume" || m.Kind == "Disconnected").Select(m => m.Beat);
-            var m1 = TaskMetrics.Measure(result.Settings, result.EvaluatedBeats, result.Hits, cuts);
-            summary.Sd = m1.StandardDeviation;
-            summary.Variability = m1.Variability;
-            summary.LatePercent = m1.LatePercent;
-            summary.Minutes = m1.Minutes;
-            summary.SobPercentOfBeats = m1.SobPercentOfBeats;
-            summary.EarlyHits = m1.EarlyHits; summary.LateHits = m1.LateHits;
+            var metrics = TaskMetrics.Measure(result.Settings, result.EvaluatedBeats, result.Hits, cuts);
+            summary.Sd = metrics.StandardDeviation;
+            summary.Variability = metrics.Variability;
+            summary.LatePercent = metrics.LatePercent;
+            summary.Minutes = metrics.Minutes;
+            summary.SobPercentOfBeats = metrics.SobPercentOfBeats;
+            summary.EarlyHits = metrics.EarlyHits; summary.LateHits = metrics.LateHits;
             // The start time is the end time walked back over the count-in and the evaluated beats.
             double span = (double)(result.EvaluatedBeats + result.Settings.CountIn) / result.Settings.TempoBpm;
             summary.StartedLocal = DateTime.Now.AddMinutes(-span).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);

@@ -21,15 +21,15 @@ namespace Dorlerio.App {
         /// <summary>성명 두음문자 + 생년월일(yymmdd). 이니셜이 없으면 빈 문자열,
         /// 이미 쓰인 ID와 겹치면 "-2", "-3" … 을 붙인다.</summary>
         public static string Suggest(string name, DateTime? birth, IEnumerable<string> taken) {
-            string ini = Initialism(name);
+            string suggestion = Initialism(name);
             // An empty initialism gives an empty ID, even when a birth date is given.
-            if (ini.Length == 0) return "";
-            if (birth != null) ini += birth.Value.ToString("yyMMdd", CultureInfo.InvariantCulture);
+            if (suggestion.Length == 0) return "";
+            if (birth != null) suggestion += birth.Value.ToString("yyMMdd", CultureInfo.InvariantCulture);
             HashSet<string> used = new HashSet<string>(taken ?? new string[0], StringComparer.OrdinalIgnoreCase);
-            if (!used.Contains(ini)) return ini;
+            if (!used.Contains(suggestion)) return suggestion;
             // Suffixes start at 2 so the unsuffixed ID counts as the first. The comparison ignores
             // case, so "kjs" already taken also blocks "KJS".
-            for (int n = 2; ; n++) if (!used.Contains(ini + "-" + n)) return ini + "-" + n;
+            for (int n = 2; ; n++) if (!used.Contains(suggestion + "-" + n)) return suggestion + "-" + n;
         }
 
         /// <summary>이니셜 — 한국어 관례: 성은 표에 따라(김→K 등), 이름은 음절마다 초성(ㅇ이면 중성), 영문은 단어 첫 글자.</summary>

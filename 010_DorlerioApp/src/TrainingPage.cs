@@ -218,10 +218,10 @@ namespace Dorlerio.App
             cardsButton.ToolTip = "이 시각 피드백에서 5개 카드 보이기 / 숨기기 · 카드를 더블클릭하면 크기 조절";
             cardsButton.Click += delegate
             {
-                DisplayPrefs observability = DisplayPrefs.Current;
+                DisplayPrefs prefs = DisplayPrefs.Current;
                 // The card toggle is stored per feedback scene id.
-                observability.Cards[stageId] = !observability.CardsOn(stageId);
-                observability.Save();
+                prefs.Cards[stageId] = !prefs.CardsOn(stageId);
+                prefs.Save();
                 ShowCardsState();
                 Keyboard.Focus(this);
             };
@@ -241,15 +241,15 @@ namespace Dorlerio.App
             viewport.Children.Add(adjust);
 
             overlay.Background = new SolidColorBrush(Color.FromArgb(0x99, 0xF4, 0xF6, 0xF9));
-            Button newSession = Ui.Secondary("End and save");
-            newSession.HorizontalAlignment = HorizontalAlignment.Center;
-            newSession.Margin = new Thickness(0, 12, 0, 0);
-            newSession.Click += delegate { Stop("Ended after MCU was disconnected."); };
+            Button endButton = Ui.Secondary("End and save");
+            endButton.HorizontalAlignment = HorizontalAlignment.Center;
+            endButton.Margin = new Thickness(0, 12, 0, 0);
+            endButton.Click += delegate { Stop("Ended after MCU was disconnected."); };
             TextBlock heading = Ui.Text("MCU 연결이 끊겨 멈췄습니다", 26, FontWeights.Bold, "Ink");
             heading.HorizontalAlignment = HorizontalAlignment.Center;
             overlayBody.TextAlignment = TextAlignment.Center;
             overlayBody.HorizontalAlignment = HorizontalAlignment.Center;
-            Border sheet = Ui.Sheet(Ui.Stack(Orientation.Vertical, 14, heading, overlayBody, newSession));
+            Border sheet = Ui.Sheet(Ui.Stack(Orientation.Vertical, 14, heading, overlayBody, endButton));
             sheet.Width = 600;
             sheet.HorizontalAlignment = HorizontalAlignment.Center;
             sheet.VerticalAlignment = VerticalAlignment.Center;
@@ -531,7 +531,7 @@ namespace Dorlerio.App
             for (int i = 0; i < 4; i++)
             {
                 bool earned = i < done;
-                milestones[i].Fill = earned ? new SolidColorBrush(Color.FromRgb(0xF5, 0xB7, 0x2E)) : Brushes.White;
+                milestones[i].Fill = earned ? new SolidColorBrush(Kit.Gold) : Brushes.White;
                 milestones[i].Stroke = earned ? new SolidColorBrush(Color.FromRgb(0xD9, 0x96, 0x10)) : Ui.Brush("Field");
                 // NaN marks a pin reached in this call; OnFrame swaps it for the current frame
                 // time, which starts its 600 ms pop. Pins already at or below 'reached' are not
@@ -601,14 +601,14 @@ namespace Dorlerio.App
                 row.Children.Add(Ui.At(icon, 0, 0));
                 row.Children.Add(Ui.At(name, 1, 0));
                 row.Children.Add(Ui.At(reps, 2, 0));
-                Border r = new Border
+                Border rowBox = new Border
                 {
                     Child = row,
                     Padding = new Thickness(5, 1, 5, 1),
                     CornerRadius = new CornerRadius(6),
                     Background = state == 3 ? Ui.Brush("AccentSoft") : Brushes.Transparent
                 };
-                scheduleRows.Children.Add(r);
+                scheduleRows.Children.Add(rowBox);
             }
             ScrollViewer list = new ScrollViewer { Content = scheduleRows, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, Margin = new Thickness(-5, 6, 0, 0) };
             DockPanel column = new DockPanel();
@@ -898,11 +898,11 @@ namespace Dorlerio.App
 
         private void ShowCardsState()
         {
-            bool scene = stageId == "cards";
+            bool cardsScene = stageId == "cards";
             // The cards scene always shows cards, so it has no toggle button.
             bool on = DisplayPrefs.Current.CardsOn(stageId);
             cards.On = on;
-            cardsButton.Visibility = scene ? Visibility.Collapsed : Visibility.Visible;
+            cardsButton.Visibility = cardsScene ? Visibility.Collapsed : Visibility.Visible;
             cardsButton.Content = on ? "Cards ✓" : "Cards";
         }
 
