@@ -43,9 +43,9 @@ public sealed class McuClient : IDisposable {
     }
     public long Now {get{return clock.ElapsedMilliseconds;}}
     public async Task IdentifyAsync(){
-        Firmware=McuProtocol.Text(await ExchangeAsync(McuProtocol.Packet(Device.Header,0x0f,0,new byte[0])).ConfigureAwait(false));
-        Serial=McuProtocol.Text(await ExchangeAsync(McuProtocol.Packet(Device.Header,0x0d,0,new byte[0])).ConfigureAwait(false));
-        var master=await ExchangeAsync(McuProtocol.Packet(Device.Header,0x03,1,new byte[0])).ConfigureAwait(false);
+        Firmware=McuProtocol.Text(await ExchangeAsync(McuProtocol.Packet(Device.Header,0x0f,0)).ConfigureAwait(false));
+        Serial=McuProtocol.Text(await ExchangeAsync(McuProtocol.Packet(Device.Header,0x0d,0)).ConfigureAwait(false));
+        var master=await ExchangeAsync(McuProtocol.Packet(Device.Header,0x03,1)).ConfigureAwait(false);
         // Master level is a big-endian 16-bit value in reply bytes 5 and 6, e.g. 0x01,0x2C gives
         // 300.
         MasterRaw=(master[5] << 8) | master[6];

@@ -52,7 +52,7 @@ namespace Dorlerio.Core
                 // A running session is frozen and marked paused before the device is stopped, so
                 // frames arriving during the change are ignored by Receive.
                 lock (sync) { if (ended) return; wasRunning = running && !Paused; if (wasRunning) { engine.Freeze(); running = false; Paused = true; } }
-                if (wasRunning) await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0, new byte[0])).ConfigureAwait(false);
+                if (wasRunning) await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0)).ConfigureAwait(false);
                 // The change is recorded whether or not the session was running; only a session
                 // that was running is reconfigured afterwards.
                 lock (sync) engine.Change(next.Repetitions, sobMs, client.Now);
@@ -86,7 +86,7 @@ namespace Dorlerio.Core
                 var header = client.Device.Header;
                 // The device is stopped first so the configuration packets do not reach a sequence
                 // that is still playing.
-                await client.ExchangeAsync(McuProtocol.Packet(header, 1, 0, new byte[0])).ConfigureAwait(false);
+                await client.ExchangeAsync(McuProtocol.Packet(header, 1, 0)).ConfigureAwait(false);
                 using (var packets = McuProtocol.Configure(header, settings, remaining, settings.CountIn).GetEnumerator())
                     while (packets.MoveNext()) { var packet = packets.Current; configureToken.ThrowIfCancellationRequested(); await client.CommandAsync(packet).ConfigureAwait(false); }
                 configureToken.ThrowIfCancellationRequested();
@@ -100,7 +100,7 @@ namespace Dorlerio.Core
                     // 24 * 500 = 12000 ms, so the deadline is now plus 17000 ms.
                     deadline = client.Now + (long)((remaining + settings.CountIn) * 60000.0 / settings.TempoBpm) + 5000;
                 }
-                await client.CommandAsync(McuProtocol.Packet(header, 0, 0, new byte[0])).ConfigureAwait(false);
+                await client.CommandAsync(McuProtocol.Packet(header, 0, 0)).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { return; }
             catch (Exception error) { lock (sync) { engine.Freeze(); running = false; } problemError = error; }
@@ -109,7 +109,7 @@ namespace Dorlerio.Core
             // configuration does not hold the operation lock while the device is stopped.
             if (problemError != null)
             {
-                try { await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0, new byte[0])).ConfigureAwait(false); } catch { }
+                try { await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0)).ConfigureAwait(false); } catch { }
                 End(false, problemError.GetBaseException().Message);
             }
         }
@@ -125,7 +125,7 @@ namespace Dorlerio.Core
                         if (ended || Paused) return;
                         engine.Freeze(); engine.Mark("Pause", client.Now); running = false; Paused = true;
                     }
-                    await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0, new byte[0])).ConfigureAwait(false);
+                    await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0)).ConfigureAwait(false);
                 }
                 catch (Exception error) { End(false, "Pause failed: " + error.GetBaseException().Message); }
             }
@@ -181,7 +181,7 @@ namespace Dorlerio.Core
                 }
                 message = reason;
                 if (lost) { End(false, message + " MCU was disconnected."); return; }
-                try { await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0, new byte[0])).ConfigureAwait(false); } catch (Exception error) { message += " Stop response unavailable: " + error.GetBaseException().Message; }
+                try { await client.ExchangeAsync(McuProtocol.Packet(client.Device.Header, 1, 0)).ConfigureAwait(false); } catch (Exception error) { message += " Stop response unavailable: " + error.GetBaseException().Message; }
                 End(false, message);
             }
             finally { operations.Release(); }
